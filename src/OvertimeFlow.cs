@@ -97,7 +97,7 @@ namespace CrackEggstendedPlay
             // host.
             EggEnlargement.SetSeed(message.eggSeed);
             EggstendedPlayPlugin.Instance.StartCoroutine(
-                EggEnlargement.ResizeAndRebuild(message.totalHeight, forceRescatter: true));
+                EggEnlargement.ResizeAndRebuild(message.totalHeight, forceRebuild: true));
         }
 
         static void OnWake(OvertimeWakeMessage message)
@@ -539,7 +539,7 @@ namespace CrackEggstendedPlay
             EggEnlargement.SetSeed(newSeed);
             // Runs as a nested coroutine; the marker and resize message follow only once the
             // rebuild is done.
-            yield return EggEnlargement.ResizeAndRebuild(newHeight, forceRescatter: true);
+            yield return EggEnlargement.ResizeAndRebuild(newHeight, forceRebuild: true);
             // The marker is written only after the rebuild and after SuppressMarker is lowered, so
             // it records the new height and seed.
             EggEnlargement.WriteMarker(newHeight, newSeed);
