@@ -195,6 +195,74 @@ namespace CrackEggstendedPlay
         }
     }
 
+    // ------------------------------------------------------------------
+    // Story-level glue for the shop's rigs: knows whether a story level is
+    // loaded, fits the rig prefab with what the repair and the info panel
+    // need, and keeps every rig in the level fitted.
+    // ------------------------------------------------------------------
+    internal static class StoryMiningRig
+    {
+        // Durability points a story rig is rated for when its prefab has none.
+        private const int DurabilityScale = 100;
+        private const string InfoKey = "Info_MiningRig";
+
+        private static bool _active;
+
+        // True while a story-mode level is loaded, on the host and on clients.
+        internal static bool Active => _active;
+
+        internal static void InitForScene(Scene scene)
+        {
+            _active = scene.IsValid() && GameMode.IsStory;
+        }
+
+        internal static void ResetForScene()
+        {
+            _active = false;
+        }
+
+        // Safe to call again: each part is added only when it is missing.
+        internal static void EnsureStoryPrefab(MiningRig prefab)
+        {
+            if (prefab == null) return;
+            if (prefab.GetComponent<MiningRigRepair>() == null) prefab.gameObject.AddComponent<MiningRigRepair>();
+            if (prefab.maxDurability <= 0) prefab.maxDurability = DurabilityScale;
+            prefab.worldInfoKey = InfoKey;
+        }
+
+        internal static void Update()
+        {
+            if (!_active) return;
+            foreach (MiningRig rig in Object.FindObjectsByType<MiningRig>(FindObjectsSortMode.None))
+                if (rig != null && rig.GetComponent<MiningRigRepair>() == null) rig.gameObject.AddComponent<MiningRigRepair>();
+        }
+
+        // The rig's own info anchor child when it has one, else the rig itself.
+        internal static Transform GetInfoAnchor(MiningRig rig)
+        {
+            if (rig == null) return null;
+            Transform anchor = rig.transform.Find("InfoAnchor");
+            return anchor != null ? anchor : rig.transform;
+        }
+
+        // Host only: every planted rig comes off the egg through the game's
+        // own detach. Returns how many were detached.
+        internal static int ServerDetachAllRigs()
+        {
+            if (!NetworkServer.active) return 0;
+            int detached = 0;
+            foreach (MiningRig rig in Object.FindObjectsByType<MiningRig>(FindObjectsSortMode.None))
+            {
+                if (rig == null || !rig.IsPlanted) continue;
+                rig.ServerPopOff(false);
+                detached++;
+            }
+            if (detached > 0)
+                EggstendedPlayPlugin.Log?.LogInfo($"[Rig] detached {detached} planted rig(s).");
+            return detached;
+        }
+    }
+
     internal static class MiningRigInfo
     {
         // Swaps the stock durability meter for the rig's plain condition

@@ -575,4 +575,17 @@ namespace CrackEggstendedPlay
             _resetting = false;
         }
     }
+
+    /// <summary>Host to clients: the reset is done, open the eyes.</summary>
+    internal struct OvertimeWakeMessage : NetworkMessage { }
+
+    /// <summary>Host to clients: the reset begins, black out the screen.</summary>
+    internal struct OvertimeBlackoutMessage : NetworkMessage { }
+
+    /// <summary>Host to clients: rebuild the egg at this total height with this seed.</summary>
+    internal struct OvertimeEggResizeMessage : NetworkMessage
+    {
+        public float totalHeight;
+        public int eggSeed;
+    }
 }

@@ -844,4 +844,13 @@ namespace CrackEggstendedPlay
             return new PuzzleBypassResultMessage { code = reader.ReadByte() };
         }
     }
+
+    /// <summary>Client to host: buy the bypass.</summary>
+    internal struct PuzzleBypassMessage : NetworkMessage { }
+
+    /// <summary>Host to client: the bypass result code.</summary>
+    internal struct PuzzleBypassResultMessage : NetworkMessage
+    {
+        public byte code;
+    }
 }

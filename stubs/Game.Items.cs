@@ -1,0 +1,478 @@
+// Stand-in for the game's items, tools and shop: held items and their info attributes, the mining
+// rig, wrench, buckets, badges and readers, the deposit machine, tool tiers, shop catalogs and the
+// daily work orders. Each method does the plain thing its name says. Written from the plug-in's
+// calls; not the game's code.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Mirror;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+
+public class ItemAttribute
+{
+    public string labelKey;
+    public string text;
+    public float value = -1f;
+
+    public static ItemAttribute Meter(string labelKey, float value, string text) =>
+        new ItemAttribute { labelKey = labelKey, value = value, text = text };
+
+    public static ItemAttribute Plain(string text) => new ItemAttribute { text = text };
+}
+
+public class HeldItem : NetworkBehaviour
+{
+    [SerializeField] protected Sprite icon;
+    public int maxDurability;
+    public string worldInfoKey;
+    [SyncVar] protected int _durability;
+
+    public PlayerItemHolder Holder { get; set; }
+    public virtual bool ShowsDurability => maxDurability > 0;
+    public virtual Transform InfoAnchor => transform;
+
+    /// <summary>The lines of the world info panel shown when looking at the item.</summary>
+    public virtual void GetInfoAttributes(List<ItemAttribute> list)
+    {
+        if (ShowsDurability)
+            list.Add(ItemAttribute.Meter("Attr_Durability", _durability / (float)maxDurability, _durability + "/" + maxDurability));
+    }
+
+    /// <summary>The lines of the item panel shown while holding it.</summary>
+    public virtual void GetItemAttributes(List<ItemAttribute> list)
+    {
+        GetInfoAttributes(list);
+    }
+}
+
+public interface IDepositable { }
+
+public class ResourceData : ScriptableObject
+{
+    public ResourceType resourceType;
+    public int centsPerUnit = 10;
+}
+
+public class Bucket : HeldItem, IDepositable
+{
+    public int CurrentUnits { get; set; }
+    public ResourceData ResourceData { get; set; }
+}
+
+public enum SwingOutcome { Missed, Hit, Affected }
+
+public class MiningRig : HeldItem
+{
+    [SyncVar] private bool _done;
+    [SyncVar] private bool _planted;
+    private float _detachAt;
+    private HashSet<int> _spentSpots = new HashSet<int>();
+    private bool _floorBitten;
+    private float _biteAt;
+    private Vector3 _spotSurface;
+    private Vector3 _spotNormal;
+
+    public int MaxDurability => maxDurability;
+    public int Durability => _durability;
+    public bool IsPlanted => _planted;
+    public bool IsDone => _done;
+    public bool IsBroken => maxDurability > 0 && _durability <= 0;
+    public Vector3 PlantedAt { get; private set; }
+    public int Detaches { get; private set; }
+
+    public int Network_durability { get => _durability; set => _durability = value; }
+    public bool Network_done { get => _done; set => _done = value; }
+
+    public void Setup(Scene scene) { _durability = maxDurability; }
+
+    /// <summary>Plants the rig into the egg at the spot.</summary>
+    public void ServerPlant(Vector3 spot)
+    {
+        _planted = true;
+        PlantedAt = spot;
+        transform.position = spot;
+    }
+
+    public bool ServerBinSpot(Vector3 near, out MiningRig owner) { owner = this; return true; }
+    public void BuildBin() { }
+    public void RebuildHose() { }
+    public void AddToBin(int type, int amount, float value) { }
+    public void OnDug(float amount, int layer, int type) { }
+    public void ServerDig() { }
+    public void ServerTakeShell() { }
+    public bool FleshUnder(Vector3 from, Vector3 direction, float reach, out Vector3 hit) { hit = from + direction * reach; return false; }
+    public void UpdateLegs() { }
+    private void Update() { UpdateLegs(); }
+    public void ServerFinish() { _done = true; }
+    public void ServerSweepForLeftovers() { }
+    public void ServerRegrow() { }
+    public void ServerAutoDetach() { ServerPopOff(false); }
+    public void ServerLeaveTank() { }
+
+    /// <summary>Detaches the rig from the egg; it falls loose where it stood.</summary>
+    public void ServerPopOff(bool launch)
+    {
+        if (!_planted) return;
+        _planted = false;
+        _detachAt = Time.time;
+        Detaches++;
+    }
+
+    public void ApplyItemSaveData(Dictionary<string, string> data)
+    {
+        if (data != null && data.TryGetValue("durability", out string d)) _durability = int.Parse(d);
+    }
+}
+
+public class Wrench : HeldItem
+{
+    [SerializeField] private float conditionPerHit = 0.25f;
+    public int Feedbacks { get; private set; }
+
+    public bool WouldAffect(RaycastHit hit) => false;
+
+    /// <summary>What the swing did to what it hit.</summary>
+    public SwingOutcome OnSwingHit(RaycastHit hit)
+    {
+        if (hit.collider == null) return SwingOutcome.Missed;
+        return WouldAffect(hit) ? SwingOutcome.Affected : SwingOutcome.Hit;
+    }
+
+    [Command]
+    public void CmdRepairHit(NetworkIdentity target, Vector3 hitPoint, NetworkConnectionToClient sender)
+    {
+        UserCode_CmdRepairHit__NetworkIdentity__Vector3__NetworkConnectionToClient(target, hitPoint, sender);
+    }
+
+    public void UserCode_CmdRepairHit__NetworkIdentity__Vector3__NetworkConnectionToClient(
+        NetworkIdentity target, Vector3 hitPoint, NetworkConnectionToClient sender)
+    {
+    }
+
+    [ClientRpc]
+    public void RpcRepairFeedback(NetworkIdentity target, bool repaired, float condition, Vector3 point)
+    {
+        Feedbacks++;
+    }
+}
+
+public class IdBadge : HeldItem
+{
+    public float InsertDuration { get; set; } = 0.6f;
+    public BadgeReader InReader { get; private set; }
+
+    public void InsertIntoReader(BadgeReader reader)
+    {
+        InReader = reader;
+        reader?.SetBadge(true);
+    }
+
+    public void ReturnFromReader()
+    {
+        InReader?.SetBadge(false);
+        InReader = null;
+    }
+}
+
+public class PlayerItemHolder : NetworkBehaviour
+{
+    public IdBadge Badge { get; set; }
+}
+
+public abstract class Interactable : MonoBehaviour
+{
+    public virtual string PromptKey => string.Empty;
+    public virtual bool CanInteract(PlayerItemHolder holder) => true;
+    public abstract void Interact(PlayerItemHolder holder);
+}
+
+public class BadgeReader : NetworkBehaviour
+{
+    public event Action<bool> OnDisplayStateChanged;
+
+    public bool DisplayOn { get; private set; }
+    public bool HasBadgeAuthoritative { get; private set; }
+
+    public void SetDisplayState(bool on)
+    {
+        DisplayOn = on;
+        OnDisplayStateChanged?.Invoke(on);
+    }
+
+    /// <summary>A badge goes in or comes out; the machine the reader serves is told.</summary>
+    public void SetBadge(bool present)
+    {
+        if (HasBadgeAuthoritative == present) return;
+        HasBadgeAuthoritative = present;
+        GetComponentInParent<DepositMachine>()?.ServerOnBadgeChanged(present);
+    }
+}
+
+public class BadgeReaderInteractable : Interactable
+{
+    public override void Interact(PlayerItemHolder holder) { }
+}
+
+public class DepositMachine : NetworkBehaviour
+{
+    public static bool AcceptWithoutBadge;
+
+    [SerializeField] private MonoBehaviour detectionTrigger;
+    [SerializeField] private BadgeReader badgeReader;
+
+    public readonly List<(ResourceType resource, int payout)> Deposits = new List<(ResourceType, int)>();
+    public int Refused { get; private set; }
+    private int _depositUnits;
+
+    private void OnEnable() { }
+
+    public void ServerOnBadgeChanged(bool hasBadge) { }
+
+    /// <summary>A bucket reached the belt: with a badge in the reader (or the rule waived) it is paid for.</summary>
+    public void HandleTriggerEnter(Collider other)
+    {
+        if (!NetworkServer.active || other == null) return;
+        HeldItem item = other.GetComponentInParent<HeldItem>();
+        if (!(item is IDepositable) || item.gameObject == null) return;
+        if (!AcceptWithoutBadge && (badgeReader == null || !badgeReader.HasBadgeAuthoritative))
+        {
+            Refused++;
+            return;
+        }
+        int payout = CalculatePayout(item);
+        Bucket bucket = item as Bucket;
+        _depositUnits = bucket != null ? bucket.CurrentUnits : 0;
+        ResourceType resource = bucket?.ResourceData != null ? bucket.ResourceData.resourceType : ResourceType.None;
+        AwardDeposit(payout, 0, "Player", resource, bucket?.ResourceData != null, 1f);
+        Destroy(item.gameObject);
+    }
+
+    public int CalculatePayout(HeldItem item)
+    {
+        Bucket bucket = item as Bucket;
+        return bucket?.ResourceData != null ? bucket.CurrentUnits * bucket.ResourceData.centsPerUnit : 0;
+    }
+
+    public void AwardDeposit(int payout, ulong steamId, string playerName, ResourceType resource, bool resourceKnown, float multiplier)
+    {
+        Deposits.Add((resource, payout));
+        FinanceManager.instance?.Credit(steamId, payout, playerName, "Reason_Deposit", false);
+        if (resourceKnown && DailyTaskManager.instance != null)
+            DailyTaskManager.instance.ServerReportResource(WorkOrderVerb.Deliver, resource, _depositUnits);
+    }
+}
+
+public class IncrementalTank : NetworkBehaviour
+{
+    public void ServerRigLump(MiningRig rig, Vector3 point, int type, float amount) { }
+}
+
+public class TerrainSpike : HeldItem
+{
+    public bool IsEmbedded { get; set; }
+    public void ServerComeLoose() { IsEmbedded = false; }
+}
+
+public class CartCargoBed : NetworkBehaviour
+{
+    public readonly List<HeldItem> slots = new List<HeldItem>();
+    public int SlotCount => slots.Count;
+
+    public void ServerReleaseSlot(int slot, bool drop)
+    {
+        if (slot < 0 || slot >= slots.Count || slots[slot] == null) return;
+        slots[slot].transform.SetParent(null, true);
+        slots[slot] = null;
+    }
+}
+
+// ---- Tools and the shop -------------------------------------------------------------
+
+public class ToolTierList : ScriptableObject
+{
+    [Serializable]
+    public class Tier
+    {
+        public string key;
+        public int priceCents;
+        public HeldItem prefab;
+        public Sprite icon;
+    }
+
+    public Tier[] tiers = new Tier[0];
+}
+
+public class ShopItemData : ScriptableObject
+{
+    public string itemName;
+    public string tagline;
+    public string footnote;
+    public Sprite icon;
+    public int price;
+    public int shippingCents;
+    public GameObject spawnPrefab;
+    public string[] features;
+    public int maxPurchases;
+    public bool resetDaily;
+}
+
+public class ShopCatalog : ScriptableObject
+{
+    public string catalogName;
+    public bool unlockedFromStart = true;
+    public int minDailySales;
+    public int maxDailySales;
+    public ShopItemData[] items;
+}
+
+public class ShopApp : MonoBehaviour
+{
+    [SerializeField] private ShopCatalog[] catalogs = new ShopCatalog[0];
+    [SerializeField] private RectTransform catalogListContainer;
+
+    public readonly List<string> UnlockedCatalogs = new List<string>();
+
+    private void Awake()
+    {
+        BuildCatalogSidebar();
+    }
+
+    /// <summary>One button per catalog down the side of the shop screen.</summary>
+    private void BuildCatalogSidebar()
+    {
+        if (catalogListContainer == null) return;
+        foreach (ShopCatalog catalog in catalogs)
+        {
+            var button = new GameObject(catalog.catalogName, typeof(RectTransform));
+            button.transform.SetParent(catalogListContainer, false);
+        }
+        UpdateCatalogUnlockStates();
+    }
+
+    private void UpdateCatalogUnlockStates()
+    {
+        UnlockedCatalogs.Clear();
+        foreach (ShopCatalog catalog in catalogs)
+            if (catalog != null && catalog.unlockedFromStart) UnlockedCatalogs.Add(catalog.catalogName);
+    }
+}
+
+public class ShopStateManager : NetworkBehaviour
+{
+    [SerializeField] private ShopCatalog[] _catalogs = new ShopCatalog[0];
+
+    public ShopCatalog[] Catalogs => _catalogs;
+
+    private void Awake() { }
+}
+
+// ---- Work orders ----------------------------------------------------------------------
+
+public enum WorkOrderVerb { Deliver, Sell, Break, Mine, Find, Survive }
+
+[Serializable]
+public class WorkOrderStep
+{
+    public string descriptionKey;
+    public WorkOrderVerb verb;
+    public bool filterByResource;
+    public ResourceType resource;
+    public int amount;
+    public int[] amountByCrew;
+    public int rewardCents;
+    public ShopCatalog[] unlockCatalogs;
+    public string unlockNameKey;
+
+    public int SafeAmount => Math.Max(1, amount);
+}
+
+public class WorkOrderTrack : ScriptableObject
+{
+    public WorkOrderStep[] steps = new WorkOrderStep[0];
+}
+
+[Serializable]
+public class DailyTaskSaveData
+{
+    public int stepIndex;
+    public int stepProgress;
+    public int stepTarget;
+    public string stepKey;
+    public string completedKey;
+}
+
+public class DailyTaskManager : NetworkBehaviour
+{
+    public static DailyTaskManager instance { get; private set; }
+
+    [SerializeField] private WorkOrderTrack _track;
+    [SyncVar] private int _stepIndex;
+    [SyncVar] private int _progress;
+    [SyncVar] private int _stepTarget;
+
+    public readonly List<string> Completed = new List<string>();
+
+    public int StepIndex => _stepIndex;
+    public int Progress => _progress;
+    public int StepTarget => _stepTarget;
+    public WorkOrderStep CurrentStep =>
+        _track != null && _stepIndex >= 0 && _stepIndex < _track.steps.Length ? _track.steps[_stepIndex] : null;
+
+    public int Network_stepIndex { get => _stepIndex; set => _stepIndex = value; }
+    public int Network_progress { get => _progress; set => _progress = value; }
+    public int Network_stepTarget { get => _stepTarget; set => _stepTarget = value; }
+
+    private void Awake() { instance = this; }
+    private void OnDestroy() { if (instance == this) instance = null; }
+
+    /// <summary>Work that counts towards the current order.</summary>
+    public void ServerReportResource(WorkOrderVerb verb, ResourceType resource, int amount)
+    {
+        WorkOrderStep step = CurrentStep;
+        if (step == null || step.verb != verb || (step.filterByResource && step.resource != resource)) return;
+        _progress = Math.Min(_stepTarget > 0 ? _stepTarget : step.SafeAmount, _progress + amount);
+        if (_progress >= (_stepTarget > 0 ? _stepTarget : step.SafeAmount)) CompleteStep(step);
+    }
+
+    private void ServerAssignStepTarget()
+    {
+        WorkOrderStep step = CurrentStep;
+        _stepTarget = step != null ? step.SafeAmount : 0;
+    }
+
+    /// <summary>Pays the step's reward, unlocks its catalogs and moves to the next step.</summary>
+    private void CompleteStep(WorkOrderStep step)
+    {
+        Completed.Add(step.descriptionKey);
+        FinanceManager.instance?.Credit(0, step.rewardCents, "Crew", "Reason_WorkOrder", false);
+        if (step.unlockCatalogs != null)
+            foreach (ShopCatalog catalog in step.unlockCatalogs) catalog.unlockedFromStart = true;
+        _stepIndex++;
+        _progress = 0;
+        ServerAssignStepTarget();
+    }
+
+    public DailyTaskSaveData GetSaveData()
+    {
+        WorkOrderStep step = CurrentStep;
+        WorkOrderStep done = _track != null && _stepIndex > 0 && _stepIndex <= _track.steps.Length ? _track.steps[_stepIndex - 1] : null;
+        return new DailyTaskSaveData
+        {
+            stepIndex = _stepIndex, stepProgress = _progress, stepTarget = _stepTarget,
+            stepKey = step?.descriptionKey, completedKey = done?.descriptionKey,
+        };
+    }
+
+    public void LoadSaveData(DailyTaskSaveData data)
+    {
+        if (data == null) return;
+        int index = _track != null ? Array.FindIndex(_track.steps, s => s.descriptionKey == data.stepKey) : -1;
+        _stepIndex = index >= 0 ? index : data.stepIndex;
+        _progress = data.stepProgress;
+        _stepTarget = data.stepTarget;
+    }
+
+    private void OnStepChanged(int oldIndex, int newIndex) { }
+    private void OnProgressChanged(int oldValue, int newValue) { }
+}
