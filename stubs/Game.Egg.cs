@@ -251,3 +251,84 @@ public static class IncrementalEgg
     /// <summary>The story's egg recipes, from Resources.</summary>
     public static EggSequence Recipes => Resources.Load<EggSequence>("Incremental/EggSequence");
 }
+
+public static partial class StoryLevel
+{
+    /// <summary>The shell shader, with the colour and pattern properties of the game's egg shell.</summary>
+    public static readonly Shader EggShellShader = new Shader("Shader Graphs/EggShell",
+        ("_BaseColor", UnityEngine.Rendering.ShaderPropertyType.Color), ("_BaseColorDark", UnityEngine.Rendering.ShaderPropertyType.Color),
+        ("_BaseColorLight", UnityEngine.Rendering.ShaderPropertyType.Color), ("_SurfaceColor1", UnityEngine.Rendering.ShaderPropertyType.Color),
+        ("_SurfaceColor2", UnityEngine.Rendering.ShaderPropertyType.Color), ("_SurfaceScale1", UnityEngine.Rendering.ShaderPropertyType.Float),
+        ("_SurfaceScale2", UnityEngine.Rendering.ShaderPropertyType.Float), ("_SurfaceIntensity1", UnityEngine.Rendering.ShaderPropertyType.Float),
+        ("_SurfaceIntensity2", UnityEngine.Rendering.ShaderPropertyType.Float), ("_SurfaceBlend", UnityEngine.Rendering.ShaderPropertyType.Float),
+        ("_PatternIntensity", UnityEngine.Rendering.ShaderPropertyType.Float), ("_NoiseScale", UnityEngine.Rendering.ShaderPropertyType.Float),
+        ("_NormalStrength", UnityEngine.Rendering.ShaderPropertyType.Float), ("_MainTex", UnityEngine.Rendering.ShaderPropertyType.Texture));
+
+    /// <summary>The flesh shader of the terrain, with its hue shift.</summary>
+    public static readonly Shader FleshShader = new Shader("Shader Graphs/EggFlesh",
+        ("_HueShift", UnityEngine.Rendering.ShaderPropertyType.Float), ("_BaseColor", UnityEngine.Rendering.ShaderPropertyType.Color));
+
+    private static readonly Material TissueMaterial = new Material(FleshShader) { name = "MAT_Flesh_Tissue" };
+    private static readonly Material BlightMaterial = new Material(FleshShader) { name = "MAT_Flesh_Blight" };
+
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void RegisterEggAssets()
+    {
+        var tissue = ScriptableObject.CreateInstance<TerrainType>();
+        tissue.name = "Tissue";
+        tissue.resourceType = ResourceType.Meat;
+        tissue.material = TissueMaterial;
+        var blight = ScriptableObject.CreateInstance<TerrainType>();
+        blight.name = "Blight";
+        blight.resourceType = ResourceType.Blight;
+        blight.material = BlightMaterial;
+        Resources.Add("Terrain Types", tissue);
+        Resources.Add("Terrain Types", blight);
+    }
+
+    static partial void BuildEgg()
+    {
+        var shellMat = new Material(EggShellShader) { name = "MAT_EggShell" };
+        var peelMat = new Material(EggShellShader) { name = "MAT_EggShell_Peelable" };
+
+        var root = new GameObject("EggRoot");
+        root.transform.position = new Vector3(0f, 2f, 0f);
+        GameObject egg = Child(root.transform, "Egg", typeof(EggMeshGenerator), typeof(EggShellManager), typeof(EggVitals), typeof(EggSkin));
+
+        MeshRenderer combined = Mesh(egg.transform, "EggShell_Combined", shellMat, new Vector3(8f, 12f, 8f));
+        Mesh(egg.transform, "EggShell_Peel", peelMat, new Vector3(8f, 12f, 8f));
+        var buckets = new MeshRenderer[14];
+        for (int i = 0; i < buckets.Length; i++)
+        {
+            buckets[i] = Mesh(egg.transform, "EggShell_Bucket_" + i, shellMat, new Vector3(2f, 2f, 2f));
+            buckets[i].gameObject.SetActive(false);
+        }
+        EggShellManager shell = egg.GetComponent<EggShellManager>();
+        Set(shell, "_shellMaterial", shellMat);
+        Set(shell, "_peelableMaterial", peelMat);
+        Set(shell, "_renderGO", combined.gameObject);
+        Set(shell, "_buckets", buckets);
+
+        GameObject terrainGo = Child(root.transform, "EggTerrain", typeof(EggTerrain), typeof(NetworkIdentity), typeof(EggTerrainSync));
+        EggTerrain terrain = terrainGo.GetComponent<EggTerrain>();
+        terrain.TypeRegistry.types = Resources.LoadAll<TerrainType>("Terrain Types");
+        var recipe = new Material(FleshShader) { name = "MAT_Flesh_Recipe" };
+        terrain.TypeRegistry.recipeMaterials.Add(recipe);
+        GameObject chunk = Child(terrainGo.transform, "Chunk_0", typeof(MeshFilter), typeof(MeshRenderer));
+        chunk.GetComponent<MeshRenderer>().sharedMaterials = new[] { TissueMaterial, BlightMaterial };
+
+        var standBase = new GameObject("EggStandBase");
+        Child(standBase.transform, "EggStand", typeof(EggStand));
+        Mesh(standBase.transform, "SM_EggStand", new Material(Lit) { name = "MAT_Stand" }, new Vector3(5f, 1f, 5f));
+        GameObject marker = Child(standBase.transform, "UV_Rim_0");
+        marker.transform.position = new Vector3(4.5f, 0.5f, 0f);
+
+        GameObject claw = new GameObject("EggClaw", typeof(EggClawIntro));
+        Set(claw.GetComponent<EggClawIntro>(), "_eggRoot", root.transform);
+    }
+
+    /// <summary>Sets a serialized field the way the scene file would.</summary>
+    public static void Set(object target, string field, object value) =>
+        target.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public)
+            .SetValue(target, value);
+}

@@ -60,8 +60,10 @@ public class MyNetworkManager : NetworkManager
 {
     public string LastMenuReason { get; private set; }
 
+    /// <summary>A client is ready: the host's own client gets the local player.</summary>
     public override void OnServerReady(NetworkConnectionToClient conn)
     {
+        if (conn == NetworkServer.localConnection && Player.Local != null) conn.identity = Player.Local.netIdentity;
         base.OnServerReady(conn);
     }
 

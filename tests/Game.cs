@@ -1,0 +1,71 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using BepInEx.Logging;
+using Example;
+using Mirror;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+    /// <summary>
+    /// One game for the whole run, as one process holds one: the plug-in is loaded once, the way the
+    /// example loads it, over a .cfg left by an older version.
+    /// </summary>
+    public sealed class Game : ILogListener
+    {
+        public const string StaleConfig =
+            "[Egg]\nTotalHeight = 30\n\n[Bypass]\nSide = left\n\n[Shell]\nSpeckleScale = 9\nMottle = 0.5\n\n[Debug]\nVerboseLogging = true\n";
+
+        public static readonly List<string> Log = new List<string>();
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "eggstended-tests-" + Guid.NewGuid().ToString("N"));
+        public readonly string ConfigPath;
+        public readonly string ConfigAfterLoad;
+        public readonly int LinesBeforeScene;
+
+        public Game()
+        {
+            ConfigPath = Path.Combine(Folder, "BepInEx", "config", "Solrilix.CrackEggstendedPlay.cfg");
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigPath));
+            File.WriteAllText(ConfigPath, StaleConfig);
+            Application.persistentDataPath = Path.Combine(Folder, "SaveData");
+            Logger.Listeners.Add(this);
+            Host.LoadPlugin(Folder);
+            ConfigAfterLoad = File.ReadAllText(ConfigPath);
+            LinesBeforeScene = Log.Count;
+        }
+
+        public void LogEvent(object sender, LogEventArgs eventArgs)
+        {
+            lock (Log) Log.Add(eventArgs.Data?.ToString());
+        }
+
+        public void Dispose() { }
+
+        /// <summary>A fresh level: loaded as the game loads it, then run for a second.</summary>
+        public static void NewLevel()
+        {
+            Log.Clear();
+            Host.StartGame();
+            Host.Run(1f);
+        }
+
+        /// <summary>A line typed into the console, and what the console printed for it.</summary>
+        public static List<string> Type(string line)
+        {
+            var console = UnityEngine.Object.FindAnyObjectByType<ConsoleApp>();
+            int before = console.Lines.Count;
+            Host.Type(line);
+            return console.Lines.Skip(before).ToList();
+        }
+
+        public static bool Logged(string text) => Log.Any(l => l != null && l.Contains(text));
+    }
+
+    [CollectionDefinition("Game")]
+    public sealed class GameCollection : ICollectionFixture<Game> { }
+}
