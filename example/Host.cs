@@ -34,7 +34,11 @@ namespace Example
         /// <summary>The game starts as host and loads its story level.</summary>
         public static void StartGame()
         {
-            if (NetworkServer.active) NetworkManager.singleton.StopHost();
+            if (NetworkServer.active || NetworkClient.active)
+            {
+                NetworkManager.singleton.StopHost();
+                Engine.Frame();
+            }
             SceneManager.LoadScene(StoryLevel.SceneName);
             NetworkManager.singleton.StartHost();
         }

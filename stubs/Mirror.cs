@@ -144,6 +144,7 @@ namespace Mirror
             active = false;
             connections.Clear();
             localConnection = null;
+            Handlers.Clear();
         }
 
         internal static void SetLocalConnection(NetworkConnectionToClient conn)

@@ -25,7 +25,8 @@ namespace Tests
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "eggstended-tests-" + Guid.NewGuid().ToString("N"));
         public readonly string ConfigPath;
         public readonly string ConfigAfterLoad;
-        public readonly int LinesBeforeScene;
+        public readonly List<string> StartupLog;
+        public readonly List<string> LockedEggHelp;
 
         public Game()
         {
@@ -36,7 +37,10 @@ namespace Tests
             Logger.Listeners.Add(this);
             Host.LoadPlugin(Folder);
             ConfigAfterLoad = File.ReadAllText(ConfigPath);
-            LinesBeforeScene = Log.Count;
+            StartupLog = Log.ToList();
+            NewLevel();
+            // The EGG commands unlock for the whole process, so the locked answer is taken first.
+            LockedEggHelp = Type("EGG HELP");
         }
 
         public void LogEvent(object sender, LogEventArgs eventArgs)

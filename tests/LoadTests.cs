@@ -28,7 +28,7 @@ namespace Tests
             Assert.Equal(17, cfg.Split('\n').Count(l => l.Contains(" = ")));
             Assert.Contains(Harmony.GetAllPatchedMethods(), m => m.DeclaringType == typeof(ConsoleApp) && m.Name == "ServerRun");
             Assert.Contains(Harmony.GetAllPatchedMethods(), m => m.DeclaringType == typeof(GameEndController) && m.Name == "ServerEndGame");
-            var startup = Game.Log.Take(_game.LinesBeforeScene).ToList();
+            var startup = _game.StartupLog;
             Assert.Contains("[SelfCheck] PASS: all Harmony/reflection targets present.", startup);
             Assert.Equal(6, startup.Count(l => l.StartsWith("[Decal] audit") && l.EndsWith(" present")));
             Assert.Equal("Eggstended Play loaded.", startup.Last(l => l.Contains("loaded")));
