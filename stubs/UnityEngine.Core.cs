@@ -393,6 +393,7 @@ namespace UnityEngine
         internal readonly MonoBehaviour owner;
         internal bool done;
         private object _waitingOn;
+        private int lastFrame = -1;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -417,7 +418,9 @@ namespace UnityEngine
         /// <summary>Advances the routine until it yields something that is not ready yet.</summary>
         internal void Step()
         {
-            if (done || !Ready()) return;
+            // A routine that ran this frame (it was just started) goes on next frame, as in Unity.
+            if (done || lastFrame == Time.frameCount || !Ready()) return;
+            lastFrame = Time.frameCount;
             _waitingOn = null;
             while (_stack.Count > 0)
             {
@@ -437,7 +440,7 @@ namespace UnityEngine
                     continue;
                 }
                 object current = top.Current;
-                if (current is IEnumerator nested)
+                if (current is IEnumerator nested && !(current is CustomYieldInstruction))
                 {
                     _stack.Push(nested);
                     continue;
