@@ -1,5 +1,6 @@
 // Stand-in for the game's tool tiers, shop and daily work orders: tool tiers in Resources, shop
-// catalogs and items, the shop app and its state, work-order tracks, steps and the task manager.
+// catalogs and items, the shop app and its state, work-order tracks, steps and the task manager,
+// and the shop screen and task manager the level places.
 // Each method does the plain thing its name says. Written from the plug-in's calls; not the game's code.
 using System;
 using System.Collections.Generic;
@@ -64,17 +65,24 @@ public class ShopApp : MonoBehaviour
         if (catalogListContainer == null) return;
         foreach (ShopCatalog catalog in catalogs)
         {
-            var button = new GameObject(catalog.catalogName, typeof(RectTransform));
+            var button = new GameObject(catalog.catalogName, typeof(RectTransform), typeof(UnityEngine.UI.Button));
             button.transform.SetParent(catalogListContainer, false);
         }
         UpdateCatalogUnlockStates();
     }
 
+    /// <summary>A catalog's button can be pressed once the catalog is unlocked.</summary>
     private void UpdateCatalogUnlockStates()
     {
         UnlockedCatalogs.Clear();
         foreach (ShopCatalog catalog in catalogs)
             if (catalog != null && catalog.unlockedFromStart) UnlockedCatalogs.Add(catalog.catalogName);
+        if (catalogListContainer == null) return;
+        for (int i = 0; i < catalogListContainer.childCount; i++)
+        {
+            var button = catalogListContainer.GetChild(i).GetComponent<UnityEngine.UI.Button>();
+            if (button != null) button.interactable = UnlockedCatalogs.Contains(button.name);
+        }
     }
 }
 
@@ -146,6 +154,12 @@ public class DailyTaskManager : NetworkBehaviour
     private void Awake() { instance = this; }
     private void OnDestroy() { if (instance == this) instance = null; }
 
+    /// <summary>The server gives a fresh day's order its target.</summary>
+    private void Start()
+    {
+        if (NetworkServer.active && _stepTarget <= 0) ServerAssignStepTarget();
+    }
+
     /// <summary>Work that counts towards the current order.</summary>
     public void ServerReportResource(WorkOrderVerb verb, ResourceType resource, int amount)
     {
@@ -195,4 +209,95 @@ public class DailyTaskManager : NetworkBehaviour
 
     private void OnStepChanged(int oldIndex, int newIndex) { }
     private void OnProgressChanged(int oldValue, int newValue) { }
+}
+
+// ---- The shop and the orders in the level --------------------------------------------
+
+public static partial class StoryLevel
+{
+    /// <summary>The game's own work-order track, in the order the orders come.</summary>
+    public const string TrackPath = "Tasks/StoryTrack";
+
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void RegisterShopAssets()
+    {
+        var tiers = ScriptableObject.CreateInstance<ToolTierList>();
+        tiers.name = "ToolTiers";
+        uint assetId = 0x5100;
+        ToolTierList.Tier Tier(string key, int priceCents, Type kind)
+        {
+            GameObject prefab = Engine.Prefab("Tool_" + key, typeof(NetworkIdentity), kind);
+            prefab.GetComponent<NetworkIdentity>().assetId = ++assetId;
+            HeldItem item = (HeldItem)prefab.GetComponent(kind);
+            Set(item, "icon", new Sprite { name = "Icon_" + key });
+            return new ToolTierList.Tier { key = key, priceCents = priceCents, prefab = item };
+        }
+        tiers.tiers = new[]
+        {
+            Tier("thumper2", 30000, typeof(HeldItem)), Tier("thumper3", 60000, typeof(HeldItem)),
+            Tier("grab1", 20000, typeof(HeldItem)), Tier("grab2", 45000, typeof(HeldItem)),
+            Tier("rig", 50000, typeof(MiningRig)), Tier("rig2", 90000, typeof(MiningRig)), Tier("rig3", 150000, typeof(MiningRig)),
+            Tier("wrecker1", 80000, typeof(HeldItem)), Tier("wrecker2", 160000, typeof(HeldItem)),
+            Tier("melter1", 70000, typeof(HeldItem)), Tier("melter2", 140000, typeof(HeldItem)),
+            Tier("dynamitelauncher", 120000, typeof(HeldItem)), Tier("dynamite3", 5000, typeof(HeldItem)),
+        };
+        Resources.Add("Incremental/ToolTiers", tiers);
+
+        var track = ScriptableObject.CreateInstance<WorkOrderTrack>();
+        track.name = "StoryTrack";
+        track.steps = new[]
+        {
+            new WorkOrderStep { descriptionKey = "WorkOrder_Shells", verb = WorkOrderVerb.Deliver, filterByResource = true, resource = ResourceType.Shell, amount = 20, rewardCents = 10000 },
+            new WorkOrderStep { descriptionKey = "WorkOrder_Tissue", verb = WorkOrderVerb.Deliver, filterByResource = true, resource = ResourceType.Meat, amount = 20, rewardCents = 15000 },
+            new WorkOrderStep { descriptionKey = "WorkOrder_Bone", verb = WorkOrderVerb.Sell, filterByResource = true, resource = ResourceType.Bone, amount = 50000, rewardCents = 30000 },
+        };
+        Resources.Add(TrackPath, track);
+    }
+
+    /// <summary>The game's six catalogs, each with one item; the first three are open from the start.</summary>
+    private static ShopCatalog[] GameCatalogs()
+    {
+        string[] names = { "Basics", "Tools", "Supplies", "Mining", "Demolition", "Vehicles" };
+        var catalogs = new ShopCatalog[names.Length];
+        for (int i = 0; i < names.Length; i++)
+        {
+            var item = ScriptableObject.CreateInstance<ShopItemData>();
+            item.name = "ShopItem_" + names[i];
+            item.itemName = "Item_" + names[i] + "_Name";
+            item.price = 5000 * (i + 1);
+            item.maxPurchases = 1;
+            catalogs[i] = ScriptableObject.CreateInstance<ShopCatalog>();
+            catalogs[i].name = "ShopCatalog_" + names[i];
+            catalogs[i].catalogName = "Shop_Catalog_" + names[i];
+            catalogs[i].unlockedFromStart = i < 3;
+            catalogs[i].minDailySales = 1;
+            catalogs[i].maxDailySales = 3;
+            catalogs[i].items = new[] { item };
+        }
+        return catalogs;
+    }
+
+    static partial void BuildShop()
+    {
+        ShopCatalog[] catalogs = GameCatalogs();
+
+        var screen = new GameObject("ShopScreen", typeof(RectTransform), typeof(Canvas));
+        GameObject sidebar = Child(screen.transform, "Sidebar", typeof(RectTransform));
+        GameObject list = Child(sidebar.transform, "CatalogList", typeof(RectTransform));
+        screen.SetActive(false);
+        ShopApp app = screen.AddComponent<ShopApp>();
+        Set(app, "catalogs", catalogs);
+        Set(app, "catalogListContainer", list.GetComponent<RectTransform>());
+        screen.SetActive(true);
+
+        var state = new GameObject("ShopState", typeof(NetworkIdentity));
+        state.SetActive(false);
+        Set(state.AddComponent<ShopStateManager>(), "_catalogs", catalogs);
+        state.SetActive(true);
+
+        var tasks = new GameObject("DailyTaskManager", typeof(NetworkIdentity));
+        tasks.SetActive(false);
+        Set(tasks.AddComponent<DailyTaskManager>(), "_track", Resources.Load<WorkOrderTrack>(TrackPath));
+        tasks.SetActive(true);
+    }
 }

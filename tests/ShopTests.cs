@@ -1,0 +1,205 @@
+using System.IO;
+using System.Linq;
+using Example;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Tests
+{
+    [Collection("Game")]
+    public sealed class ShopTests
+    {
+        private static readonly string[] Overtime =
+            { "Shop_Catalog_Overtime", "Shop_Catalog_Overtime2", "Shop_Catalog_Overtime3", "Shop_Catalog_Lifetime" };
+
+        private static T Get<T>(object target, string field) => Traverse.Create(target).Field(field).GetValue<T>();
+
+        private static ShopCatalog[] Catalogs(ShopApp app) => Get<ShopCatalog[]>(app, "catalogs");
+
+        /// <summary>A bucket of the resource put on the deposit machine's belt, with a badge in its reader.</summary>
+        private static DepositMachine Deposit(ResourceType resource, int units)
+        {
+            var machine = Object.FindAnyObjectByType<DepositMachine>();
+            Get<BadgeReader>(machine, "badgeReader").SetBadge(true);
+            var bucket = new GameObject("Bucket", typeof(BoxCollider), typeof(Bucket)).GetComponent<Bucket>();
+            bucket.CurrentUnits = units;
+            bucket.ResourceData = ScriptableObject.CreateInstance<ResourceData>();
+            bucket.ResourceData.resourceType = resource;
+            machine.HandleTriggerEnter(bucket.GetComponent<Collider>());
+            return machine;
+        }
+
+        // J21: the level's shop and shop state wake with the four locked overtime catalogs.
+        [Fact]
+        public void ShopAwakeAppendsFourLockedCatalogsAndScrollsTheSidebar()
+        {
+            Game.NewLevel();
+            var app = Object.FindAnyObjectByType<ShopApp>();
+            ShopCatalog[] catalogs = Catalogs(app);
+            Assert.Equal(10, catalogs.Length);
+            Assert.Equal(Overtime, catalogs.Skip(6).Select(c => c.catalogName));
+            Assert.All(catalogs.Skip(6), c => Assert.False(c.unlockedFromStart));
+            Assert.Empty(app.UnlockedCatalogs.Intersect(Overtime));
+            Assert.Equal(catalogs, Object.FindAnyObjectByType<ShopStateManager>().Catalogs);
+
+            ToolTierList tiers = Resources.Load<ToolTierList>("Incremental/ToolTiers");
+            ShopItemData rig = catalogs[6].items.Single(i => i.name == "ShopItem_Overtime_rig");
+            Assert.Equal(2 * tiers.tiers.Single(t => t.key == "rig").priceCents, rig.price);
+            Assert.NotNull(rig.spawnPrefab.GetComponent<MiningRig>());
+            ShopItemData dynamite = catalogs[9].items.Single(i => i.name == "ShopItem_Overtime_dynamite3");
+            Assert.Equal(2, dynamite.maxPurchases);
+            Assert.True(dynamite.resetDaily);
+
+            var list = Get<RectTransform>(app, "catalogListContainer");
+            ScrollRect scroll = list.parent.GetComponent<ScrollRect>();
+            Assert.Same(list, scroll.content);
+            Assert.Equal(10, list.childCount);
+            Assert.False(list.GetChild(6).GetComponent<Button>().interactable);
+        }
+
+        // J8: EGG UNLOCK SHOP opens the overtime catalogs in every shop.
+        [Fact]
+        public void UnlockShopCommandUnlocksTheCatalogsInEveryShop()
+        {
+            Game.NewLevel();
+            var second = new GameObject("ShopApp2", typeof(ShopApp)).GetComponent<ShopApp>();
+            var first = Object.FindObjectsByType<ShopApp>(FindObjectsSortMode.None).Single(a => a != second);
+            Game.Type("DOUBLESHIFT");
+            try
+            {
+                Assert.Contains("OVERTIME catalog unlocked.", Game.Type("EGG UNLOCK SHOP"));
+                Assert.Equal(Overtime, second.UnlockedCatalogs);
+                Assert.Equal(7, first.UnlockedCatalogs.Count);
+                Assert.True(Get<RectTransform>(first, "catalogListContainer").GetChild(9).GetComponent<Button>().interactable);
+            }
+            finally
+            {
+                foreach (ShopCatalog c in Catalogs(second)) c.unlockedFromStart = false;
+            }
+        }
+
+        // J22: the overtime hatch starts the orders; belt deposits fill them; a save and a load keep them.
+        [Fact]
+        public void HatchBeginsWorkOrdersThatDepositsFillAndLoadsKeep()
+        {
+            Game.NewLevel();
+            Game.NewLevel();
+            var tasks = DailyTaskManager.instance;
+            string[] keys = Get<WorkOrderTrack>(tasks, "_track").steps.Select(s => s.descriptionKey).ToArray();
+            Assert.Equal(11, keys.Length);
+            Assert.Equal(keys.Length, keys.Distinct().Count());
+
+            // The toss and the save write the slot; it is put back as it was afterwards.
+            string slot = Path.GetDirectoryName(SaveSlots.WorldPath(SaveSlots.SelectedSlot));
+            Directory.CreateDirectory(slot);
+            var before = Directory.GetFiles(slot).ToDictionary(f => f, File.ReadAllBytes);
+            try
+            {
+                Game.Type("DOUBLESHIFT");
+                Game.Type("EGG TOSS");
+                for (int i = 0; i < 300 && !Game.Logged("waiting for the hatch"); i++) Host.Run(0.1f);
+                tasks = DailyTaskManager.instance;
+                Assert.NotEqual("WorkOrder_OvertimeShells", tasks.CurrentStep?.descriptionKey);
+                BreakManager.instance.StartWork();
+                Assert.Equal("WorkOrder_OvertimeShells", tasks.CurrentStep.descriptionKey);
+                Assert.Equal(100, tasks.StepTarget);
+
+                // The game's own Deliver report is skipped, so the bucket counts once.
+                Deposit(ResourceType.Shell, 60);
+                Assert.Equal(60, tasks.Progress);
+                Deposit(ResourceType.Shell, 60);
+                Assert.Contains("WorkOrder_OvertimeShells", tasks.Completed);
+                Assert.Equal("WorkOrder_OvertimeTissue", tasks.CurrentStep.descriptionKey);
+                Deposit(ResourceType.Meat, 30);
+                Assert.Equal(30, tasks.Progress);
+
+                SaveManager.Instance.Save();
+                Game.NewLevel();
+                SaveManager.Instance.LoadCheckpoint();
+                Host.Run(0.5f);
+                tasks = DailyTaskManager.instance;
+                Assert.Equal("WorkOrder_OvertimeTissue", tasks.CurrentStep.descriptionKey);
+                Assert.Equal(30, tasks.Progress);
+                Assert.Equal(100, tasks.StepTarget);
+            }
+            finally
+            {
+                foreach (string file in Directory.GetFiles(slot)) File.Delete(file);
+                foreach (var file in before) File.WriteAllBytes(file.Key, file.Value);
+            }
+        }
+
+        // J21 branch: a shop that already holds a catalog of the same name gets only the others.
+        [Fact]
+        public void ShopWithACatalogAlreadyPresentGetsOnlyTheMissingOnes()
+        {
+            Game.NewLevel();
+            var go = new GameObject("ShopApp2");
+            go.SetActive(false);
+            ShopApp app = go.AddComponent<ShopApp>();
+            var own = ScriptableObject.CreateInstance<ShopCatalog>();
+            own.catalogName = "Shop_Catalog_Overtime2";
+            Traverse.Create(app).Field("catalogs").SetValue(new[] { own });
+            go.SetActive(true);
+            ShopCatalog[] catalogs = Catalogs(app);
+            Assert.Equal(4, catalogs.Length);
+            Assert.Same(own, catalogs.Single(c => c.catalogName == "Shop_Catalog_Overtime2"));
+        }
+
+        // [Shop] Enabled = false: the game's six catalogs, and EGG UNLOCK SHOP refuses.
+        [Fact]
+        public void DisabledShopKeepsTheGamesSixCatalogs()
+        {
+            var entry = Traverse.CreateWithType("CrackEggstendedPlay.EggstendedPlayPlugin").Field("ShopEnabled");
+            Traverse value = Traverse.Create(entry.GetValue()).Property("Value");
+            value.SetValue(false);
+            try
+            {
+                Game.NewLevel();
+                Assert.Equal(6, Catalogs(Object.FindAnyObjectByType<ShopApp>()).Length);
+                Assert.Equal(6, Object.FindAnyObjectByType<ShopStateManager>().Catalogs.Length);
+                Game.Type("DOUBLESHIFT");
+                Assert.Contains("OVERTIME catalog is disabled in the config.", Game.Type("EGG UNLOCK SHOP"));
+            }
+            finally
+            {
+                value.SetValue(true);
+                Game.NewLevel();
+            }
+        }
+
+        // A save on an overtime step loaded before the steps are in the track is applied once they are.
+        [Fact]
+        public void SavedStepNotInTheTrackYetIsRestoredAfterInstall()
+        {
+            Game.NewLevel();
+            WorkOrderTrack track = Get<WorkOrderTrack>(DailyTaskManager.instance, "_track");
+            track.steps = track.steps.Take(3).ToArray();
+            DailyTaskManager.instance.LoadSaveData(new DailyTaskSaveData
+                { stepIndex = 4, stepProgress = 40, stepTarget = 100, stepKey = "WorkOrder_OvertimeTissue" });
+            Assert.True(Game.Logged("saved step 'WorkOrder_OvertimeTissue' is not in the current track yet"));
+            Assert.Null(DailyTaskManager.instance.CurrentStep);
+
+            Game.NewLevel();
+            var tasks = DailyTaskManager.instance;
+            Assert.Equal(11, track.steps.Length);
+            Assert.Equal("WorkOrder_OvertimeTissue", tasks.CurrentStep.descriptionKey);
+            Assert.Equal(40, tasks.Progress);
+        }
+
+        // A deposit of another resource is paid but leaves the overtime order where it was.
+        [Fact]
+        public void DepositOfAnotherResourceLeavesTheOrder()
+        {
+            Game.NewLevel();
+            var tasks = DailyTaskManager.instance;
+            tasks.LoadSaveData(new DailyTaskSaveData { stepIndex = 3, stepProgress = 10, stepTarget = 100, stepKey = "WorkOrder_OvertimeShells" });
+            DepositMachine machine = Deposit(ResourceType.Bone, 40);
+            Assert.Equal(ResourceType.Bone, machine.Deposits.Last().resource);
+            Assert.Equal("WorkOrder_OvertimeShells", tasks.CurrentStep.descriptionKey);
+            Assert.Equal(10, tasks.Progress);
+        }
+    }
+}
