@@ -67,6 +67,8 @@ public class EggTerrain : MonoBehaviour
     public TerrainTypeRegistry TypeRegistry { get; set; } = new TerrainTypeRegistry();
     public int Builds { get; private set; }
     public Vector3Int BuiltChunks { get; private set; }
+    /// <summary>The salt the last build drew its layout with.</summary>
+    public string LayoutSalt { get; private set; }
     public EggTerrainSnapshot RestoredSnapshot { get; private set; }
 
     private void Start()
@@ -78,6 +80,7 @@ public class EggTerrain : MonoBehaviour
     {
         Builds++;
         BuiltChunks = numChunks;
+        LayoutSalt = WorldSeed.EggSalt("EggTerrain");
     }
 
     public TerrainType GetTerrainTypeAt(Vector3 worldPosition) => TypeRegistry.GetType(0);
@@ -152,6 +155,8 @@ public class EggClawIntro : MonoBehaviour
     [SerializeField] private float _secondsUntilTouchdown = 6f;
 
     public float SecondsUntilTouchdown => _secondsUntilTouchdown;
+    public float EggRestY => _eggRestY;
+    public float ReleaseHeight => _releaseHeight;
     public bool Playing { get; private set; }
     public int HatDeliveries { get; private set; }
 
