@@ -21,12 +21,14 @@ namespace Tests
         private static readonly string PluginFolder = Path.GetDirectoryName(Host.PluginPath);
         private static int _slot = 40;
         private readonly int _oldSlot = SaveSlots.SelectedSlot;
+        private readonly string _oldRun = RunRecord.RunId;
         private readonly List<Action> _restore = new List<Action>();
 
         public EggTests()
         {
             // An empty save slot of its own, so no overtime egg saved by another test loads here.
             SaveSlots.SelectedSlot = ++_slot;
+            // EGG SHELL writes [Shell] Palette; the old value is put back afterwards.
             Set("ShellPalette", Entry<string>("ShellPalette").Value);
             Game.NewLevel();
             Game.Type("DOUBLESHIFT");
@@ -36,6 +38,7 @@ namespace Tests
         {
             _restore.ForEach(a => a());
             SaveSlots.SelectedSlot = _oldSlot;
+            RunRecord.RunId = _oldRun;
         }
 
         private static ConfigEntry<T> Entry<T>(string name) =>
