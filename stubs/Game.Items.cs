@@ -29,6 +29,8 @@ public class HeldItem : NetworkBehaviour
     [SyncVar] protected int _durability;
 
     public PlayerItemHolder Holder { get; set; }
+    public int Durability => _durability;
+    public int Network_durability { get => _durability; set => _durability = value; }
     public virtual bool ShowsDurability => maxDurability > 0;
     public virtual Transform InfoAnchor => transform;
 
@@ -74,14 +76,12 @@ public class MiningRig : HeldItem
     private Vector3 _spotNormal;
 
     public int MaxDurability => maxDurability;
-    public int Durability => _durability;
     public bool IsPlanted => _planted;
     public bool IsDone => _done;
     public bool IsBroken => maxDurability > 0 && _durability <= 0;
     public Vector3 PlantedAt { get; private set; }
     public int Detaches { get; private set; }
 
-    public int Network_durability { get => _durability; set => _durability = value; }
     public bool Network_done { get => _done; set => _done = value; }
 
     public void Setup(Scene scene) { _durability = maxDurability; }
@@ -130,13 +130,20 @@ public class Wrench : HeldItem
     [SerializeField] private float conditionPerHit = 0.25f;
     public int Feedbacks { get; private set; }
 
-    public bool WouldAffect(RaycastHit hit) => false;
+    /// <summary>A wrench mends a worn item: one with durability below its maximum.</summary>
+    public bool WouldAffect(RaycastHit hit)
+    {
+        HeldItem item = hit.collider != null ? hit.collider.GetComponentInParent<HeldItem>() : null;
+        return item != null && item != this && item.maxDurability > 0 && item.Durability < item.maxDurability;
+    }
 
-    /// <summary>What the swing did to what it hit.</summary>
+    /// <summary>What the swing did to what it hit; a worn item is sent to the server for repair.</summary>
     public SwingOutcome OnSwingHit(RaycastHit hit)
     {
         if (hit.collider == null) return SwingOutcome.Missed;
-        return WouldAffect(hit) ? SwingOutcome.Affected : SwingOutcome.Hit;
+        if (!WouldAffect(hit)) return SwingOutcome.Hit;
+        CmdRepairHit(hit.collider.GetComponentInParent<HeldItem>().netIdentity, hit.point, null);
+        return SwingOutcome.Affected;
     }
 
     [Command]
@@ -148,6 +155,11 @@ public class Wrench : HeldItem
     public void UserCode_CmdRepairHit__NetworkIdentity__Vector3__NetworkConnectionToClient(
         NetworkIdentity target, Vector3 hitPoint, NetworkConnectionToClient sender)
     {
+        HeldItem item = target != null ? target.GetComponent<HeldItem>() : null;
+        if (item == null || item.maxDurability <= 0) return;
+        item.Network_durability = Mathf.Min(item.maxDurability,
+            item.Durability + Mathf.CeilToInt(conditionPerHit * item.maxDurability));
+        RpcRepairFeedback(target, item.Durability >= item.maxDurability, item.Durability / (float)item.maxDurability, hitPoint);
     }
 
     [ClientRpc]
@@ -225,9 +237,12 @@ public class DepositMachine : NetworkBehaviour
     public int Refused { get; private set; }
     private int _depositUnits;
 
-    private void OnEnable() { }
+    /// <summary>The belt runs while a badge is in the reader.</summary>
+    public bool BeltRunning { get; private set; }
 
-    public void ServerOnBadgeChanged(bool hasBadge) { }
+    private void OnEnable() { BeltRunning = badgeReader != null && badgeReader.HasBadgeAuthoritative; }
+
+    public void ServerOnBadgeChanged(bool hasBadge) { BeltRunning = hasBadge; }
 
     /// <summary>A bucket reached the belt: with a badge in the reader (or the rule waived) it is paid for.</summary>
     public void HandleTriggerEnter(Collider other)
@@ -245,6 +260,7 @@ public class DepositMachine : NetworkBehaviour
         _depositUnits = bucket != null ? bucket.CurrentUnits : 0;
         ResourceType resource = bucket?.ResourceData != null ? bucket.ResourceData.resourceType : ResourceType.None;
         AwardDeposit(payout, 0, "Player", resource, bucket?.ResourceData != null, 1f);
+        item.gameObject.SetActive(false);
         Destroy(item.gameObject);
     }
 
@@ -304,6 +320,10 @@ public static partial class StoryLevel
         Set(deposit, "detectionTrigger", trigger.GetComponent<DepositTrigger>());
         Set(deposit, "badgeReader", reader.GetComponent<BadgeReader>());
         machine.SetActive(true);
+
+        // The crew's ID badge, which opens the deposit belt.
+        PlayerItemHolder holder = Player.Local != null ? Player.Local.GetComponent<PlayerItemHolder>() : null;
+        if (holder != null) holder.Badge = Child(holder.transform, "IdBadge", typeof(IdBadge)).GetComponent<IdBadge>();
     }
 }
 
