@@ -101,6 +101,20 @@ namespace Tests
             Assert.True(Machine.Refused > 0);
         }
 
+        /// <summary>
+        /// The overtime catalog sells the rig tier's prefab, fitted by the shop; a bought rig is a copy
+        /// of it, with a body to hit.
+        /// </summary>
+        private static MiningRig BuyRig()
+        {
+            ShopCatalog overtime = Traverse.Create(UnityEngine.Object.FindAnyObjectByType<ShopApp>()).Field("catalogs").GetValue<ShopCatalog[]>()
+                .Single(c => c.catalogName == "Shop_Catalog_Overtime");
+            GameObject prefab = overtime.items.Single(i => i.name == "ShopItem_Overtime_rig").spawnPrefab;
+            MiningRig rig = UnityEngine.Object.Instantiate(prefab).GetComponent<MiningRig>();
+            rig.gameObject.AddComponent<BoxCollider>();
+            return rig;
+        }
+
         // J25: a bought rig, planted and working, wears over RepairSeconds (30 here), breaks down,
         // and four wrench hits bring it back.
         [Fact]
@@ -112,12 +126,7 @@ namespace Tests
             seconds.BoxedValue = 30f;
             try
             {
-                // The overtime catalog sells the rig tier's prefab, fitted by the shop; a bought rig is a copy of it.
-                ShopCatalog overtime = Traverse.Create(UnityEngine.Object.FindAnyObjectByType<ShopApp>()).Field("catalogs").GetValue<ShopCatalog[]>()
-                    .Single(c => c.catalogName == "Shop_Catalog_Overtime");
-                GameObject prefab = overtime.items.Single(i => i.name == "ShopItem_Overtime_rig").spawnPrefab;
-                MiningRig rig = UnityEngine.Object.Instantiate(prefab).GetComponent<MiningRig>();
-                rig.gameObject.AddComponent<BoxCollider>();
+                MiningRig rig = BuyRig();
                 rig.Setup(SceneManager.GetActiveScene());
                 rig.ServerPlant(new Vector3(0f, 2f, 3f));
                 BreakManager.instance.StartWork();
@@ -151,6 +160,32 @@ namespace Tests
             {
                 seconds.BoxedValue = before;
                 IncrementalScene.WorkStarted = false;
+            }
+        }
+
+        // The overtime reset takes the planted rigs off the egg with the game's own detach.
+        [Fact]
+        public void OvertimeResetDetachesPlantedRigs()
+        {
+            int slot = SaveSlots.SelectedSlot;
+            string run = RunRecord.RunId;
+            try
+            {
+                // An empty save slot of its own, as the reset saves and loads the world.
+                SaveSlots.SelectedSlot = 70;
+                Game.NewLevel();
+                MiningRig rig = BuyRig();
+                rig.ServerPlant(new Vector3(0f, 2f, 3f));
+                Game.Type("DOUBLESHIFT");
+                Game.Type("EGG TOSS");
+                Host.Run(8f);
+                Assert.Equal((false, 1), (rig.IsPlanted, rig.Detaches));
+                Assert.True(Game.Logged("[Rig] detached 1 planted rig(s)."));
+            }
+            finally
+            {
+                SaveSlots.SelectedSlot = slot;
+                RunRecord.RunId = run;
             }
         }
 
