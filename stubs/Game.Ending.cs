@@ -1,6 +1,7 @@
 // Stand-in for the game's ending: the end controller and its synced ending, the end screen with its
-// credits roll, the exit doors, the coop oven, the chicken box and the toolbox hint. Each method does
-// the plain thing its name says. Written from the plug-in's calls; not the game's code.
+// credits roll, the exit doors, the coop oven, the chicken box and the toolbox hint, and the part of
+// the level that holds them (with the tool rack, the support spikes and the lab gateway). Each method
+// does the plain thing its name says. Written from the plug-in's calls; not the game's code.
 using System.Collections;
 using System.Collections.Generic;
 using Mirror;
@@ -25,12 +26,13 @@ public class GameEndController : NetworkBehaviour
     private void Awake() { _current = this; }
     private void OnDestroy() { if (_current == this) _current = null; }
 
-    /// <summary>The run ends: the ending is synced and every end screen plays.</summary>
+    /// <summary>The run ends: the ending is synced, the day clock stops and every end screen plays.</summary>
     public void ServerEndGame(GameEnding ending)
     {
         if (_endingUnderway) return;
         _endingUnderway = true;
         _ending = ending;
+        BreakManager.instance?.Clock.Freeze();
         foreach (GameEndUI ui in FindObjectsByType<GameEndUI>(FindObjectsSortMode.None)) ui.Play();
     }
 }
@@ -90,6 +92,8 @@ public class GameEndUI : MonoBehaviour
         if (roll != null)
         {
             roll.gameObject.SetActive(true);
+            _rollGroup = roll.GetComponent<CanvasGroup>();
+            if (_rollGroup != null) _rollGroup.alpha = 1f;
             while (roll.anchoredPosition.y < rollLength)
             {
                 roll.anchoredPosition += new Vector2(0f, rollSpeed * Time.unscaledDeltaTime);
@@ -138,7 +142,7 @@ public class CookedChicken : NetworkBehaviour { }
 public class CoopOven : NetworkBehaviour
 {
     private Coroutine _sequence;
-    private bool _cookingForReal = true;
+    private bool _cookingForReal;
     private bool _piecesRevealed;
     private float _power;
     private float _steamPower;
@@ -149,12 +153,12 @@ public class CoopOven : NetworkBehaviour
     [SerializeField] private List<ParticleSystem> _steamSystems = new List<ParticleSystem>();
     [SerializeField] private List<ParticleSystem> _particlesToStop = new List<ParticleSystem>();
 
-    public bool Accepts => _cookingForReal;
+    public bool Accepts => !_cookingForReal;
 
     /// <summary>The oven takes the chicken and cooks it: it accepts nothing more.</summary>
     public void ServerCook()
     {
-        _cookingForReal = false;
+        _cookingForReal = true;
         _piecesRevealed = true;
         _power = _steamPower = _firePower = 1f;
         if (_liveChicken != null) _liveChicken.SetActive(false);
@@ -215,5 +219,99 @@ public class ToolboxHintWaypoint : MonoBehaviour
     {
         Updates++;
         if (!_hinted) HudWaypoints.Show("toolbox", transform, 1f, Color.white, false, 0f);
+    }
+}
+
+public static partial class StoryLevel
+{
+    static partial void BuildEnding()
+    {
+        new GameObject("GameEndController", typeof(NetworkIdentity), typeof(GameEndController));
+
+        // The end screen stays active; its group is clear and its content, roll and menu hidden.
+        var screen = new GameObject("GameEndUI", typeof(RectTransform), typeof(Canvas), typeof(CanvasGroup), typeof(GameEndUI));
+        CanvasGroup group = screen.GetComponent<CanvasGroup>();
+        group.alpha = 0f;
+        group.blocksRaycasts = group.interactable = false;
+        GameObject content = Child(screen.transform, "Content", typeof(RectTransform));
+        TMP_Text label = Child(content.transform, "EndingLabel", typeof(RectTransform), typeof(TextMeshProUGUI)).GetComponent<TMP_Text>();
+        label.font = new TMP_FontAsset { name = "EndFont" };
+        GameObject stats = Child(content.transform, "Stats", typeof(RectTransform));
+        GameObject roll = Child(content.transform, "Roll", typeof(RectTransform), typeof(CanvasGroup));
+        roll.SetActive(false);
+        GameObject timelapse = Child(content.transform, "Timelapse", typeof(RectTransform), typeof(CanvasGroup), typeof(TimelapseCreditsPlayer));
+        content.SetActive(false);
+        GameObject menu = Child(screen.transform, "Menu", typeof(RectTransform), typeof(CanvasGroup));
+        CanvasGroup menuGroup = menu.GetComponent<CanvasGroup>();
+        menuGroup.alpha = 0f;
+        menuGroup.blocksRaycasts = menuGroup.interactable = false;
+        menu.SetActive(false);
+        GameEndUI ui = screen.GetComponent<GameEndUI>();
+        Set(ui, "content", content);
+        Set(ui, "group", group);
+        Set(ui, "menu", menuGroup);
+        Set(ui, "roll", (RectTransform)roll.transform);
+        Set(ui, "statsParent", stats.transform);
+        Set(ui, "timelapsePanel", timelapse.GetComponent<CanvasGroup>());
+        Set(ui, "timelapse", timelapse.GetComponent<TimelapseCreditsPlayer>());
+        Set(ui, "endingLabel", label);
+
+        for (int i = 0; i < 2; i++)
+        {
+            var door = new GameObject("ExitDoor" + i, typeof(NetworkIdentity), typeof(ExitDoor));
+            door.transform.position = new Vector3(-20f, 0f, 6f * i);
+            ExitDoor exit = door.GetComponent<ExitDoor>();
+            Set(exit, "gate", Child(door.transform, "Gate").transform);
+            GameObject shattered = Child(door.transform, "ShatteredGate", typeof(Animation));
+            shattered.SetActive(false);
+            Set(exit, "shatteredGate", shattered.GetComponent<Animation>());
+            GameObject explosion = Child(door.transform, "Explosion");
+            explosion.SetActive(false);
+            Set(exit, "explosion", explosion);
+            Light glow = Child(door.transform, "Glow", typeof(Light)).GetComponent<Light>();
+            glow.intensity = 0f;
+            Set(exit, "glowLight", glow);
+            Light flash = Child(door.transform, "ImpactFlash", typeof(Light)).GetComponent<Light>();
+            flash.intensity = 0f;
+            Set(exit, "impactFlash", flash);
+        }
+
+        var ovenGo = new GameObject("CoopOven", typeof(NetworkIdentity), typeof(CoopOven));
+        CoopOven oven = ovenGo.GetComponent<CoopOven>();
+        Set(oven, "_liveChicken", Child(ovenGo.transform, "LiveChicken"));
+        GameObject cooked = Child(ovenGo.transform, "CookedChickenModel");
+        cooked.SetActive(false);
+        Set(oven, "_cookedChicken", cooked);
+        ParticleSystem steam = Child(ovenGo.transform, "Steam", typeof(ParticleSystem)).GetComponent<ParticleSystem>();
+        Set(oven, "_steamSystems", new List<ParticleSystem> { steam });
+
+        var boxGo = new GameObject("ChickenBox", typeof(NetworkIdentity), typeof(ChickenBox));
+        boxGo.transform.position = new Vector3(-16f, 0f, -4f);
+        ChickenBox box = boxGo.GetComponent<ChickenBox>();
+        GameObject moving = Child(boxGo.transform, "MovingBox");
+        Set(box, "_movingBox", moving.transform);
+        Set(box, "_restPos", moving.transform.position);
+        box.Network_boxedPos = moving.transform.position;
+        GameObject boxed = Child(moving.transform, "BoxedChicken");
+        boxed.SetActive(false);
+        Set(box, "_boxedChicken", boxed);
+        Set(box, "_lidAnimator", Child(moving.transform, "Lid", typeof(Animator)).GetComponent<Animator>());
+        Set(box, "_roll", moving.AddComponent<LidRoll>());
+
+        new GameObject("ToolboxHint", typeof(ToolboxHintWaypoint)).transform.position = new Vector3(8f, 0f, -10f);
+
+        // A tool rack with a tool in its one slot.
+        var rack = new GameObject("ToolRack_0");
+        rack.transform.position = new Vector3(-6f, 0f, -10f);
+        CartCargoBed bed = Child(rack.transform, "Bed", typeof(NetworkIdentity), typeof(CartCargoBed)).GetComponent<CartCargoBed>();
+        bed.slots.Add(Child(bed.transform, "Pickaxe", typeof(NetworkIdentity), typeof(HeldItem)).GetComponent<HeldItem>());
+
+        // A support spike driven into the egg's side.
+        var spike = new GameObject("SupportSpike", typeof(NetworkIdentity), typeof(TerrainSpike), typeof(Rigidbody));
+        spike.transform.position = new Vector3(4f, 2f, 0f);
+        spike.GetComponent<TerrainSpike>().IsEmbedded = true;
+        spike.GetComponent<Rigidbody>().isKinematic = true;
+
+        new GameObject("LabGateway", typeof(LabGateway));
     }
 }
