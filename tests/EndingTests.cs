@@ -83,6 +83,8 @@ namespace Tests
             Assert.True(saved.egg == null && saved.scaffold == null && saved.pickups == null && saved.removedDepositIndices == null);
             Assert.Equal(Vector3.right, Assert.Single(saved.vehicles).position);
             Assert.Equal(12f, EggHalfHeight);
+            Assert.Null(One<CartCargoBed>().slots.Single());
+            Assert.False(One<TerrainSpike>().IsEmbedded);
             string[] marker = File.ReadAllLines(_world + ".overtime");
             Assert.Equal(new[] { RunRecord.RunId, "24" }, marker.Take(2));
             Assert.Equal("egg#overtime" + marker[2], WorldSeed.EggSalt("egg"));
@@ -233,6 +235,8 @@ namespace Tests
             Assert.Equal(6f, EggHalfHeight);
             SaveManager.Instance.SaveBlockedReason = null;
             Assert.Contains("Egg tossed: resetting the world and rebuilding the egg.", Game.Type("EGG TOSS"));
+            Host.Run(8f);
+            Assert.True(Game.Logged("[Overtime] world reset complete; waiting for the hatch."));
         }
 
         // A hold let go before 1.2 s skips nothing; the ending menu then ends the watch and the reset follows.
