@@ -22,7 +22,7 @@ namespace Tests
         public void SceneLoadLogsTheEggAndRegistersTheClientHandlers()
         {
             Assert.Contains(Game.Log, l => l.StartsWith("[SelfCheck] egg: halfHeight=6 totalHeight=12 radius=4") && l.Contains("chunks=(7, 10, 7)"));
-            Type blackout = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType("CrackEggstendedPlay.OvertimeBlackoutMessage")).First(t => t != null);
+            Type blackout = Game.Plugin.GetType("CrackEggstendedPlay.OvertimeBlackoutMessage");
             var id = (ushort)typeof(NetworkMessages).GetMethod("GetId").MakeGenericMethod(blackout).Invoke(null, null);
             NetworkClient.Receive(BitConverter.GetBytes(id));
             Assert.True(GameObject.Find("EggstendedBlackout").activeSelf);

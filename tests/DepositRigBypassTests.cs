@@ -16,11 +16,6 @@ namespace Tests
     [Collection("Game")]
     public sealed class DepositRigBypassTests
     {
-        private static readonly Assembly Mod =
-            AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "CrackEggstendedPlay");
-
-        private static ConfigEntryBase Config(string field) => (ConfigEntryBase)Mod.GetType("CrackEggstendedPlay.EggstendedPlayPlugin")
-            .GetField(field, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
 
         private static DepositMachine Machine => UnityEngine.Object.FindAnyObjectByType<DepositMachine>();
         private static BoxCollider PickupTrigger => Machine.GetComponentInChildren<DepositTrigger>().GetComponent<BoxCollider>();
@@ -56,13 +51,13 @@ namespace Tests
         [Fact]
         public void BeltReachOffLeavesTheTriggerAlone()
         {
-            ConfigEntryBase pickup = Config("BeltPickupEnabled");
+            ConfigEntry<bool> pickup = Game.Config<bool>("BeltPickupEnabled");
             try
             {
-                pickup.BoxedValue = false;
+                pickup.Value = false;
                 Game.NewLevel();
             }
-            finally { pickup.BoxedValue = true; }
+            finally { pickup.Value = true; }
             Assert.Equal(1f, PickupTrigger.size.x);
             Assert.Single(PickupTrigger.GetComponents<MonoBehaviour>());
             Holder.Badge.InsertIntoReader(Machine.GetComponentInChildren<BadgeReader>());
@@ -121,9 +116,9 @@ namespace Tests
         public void RigWearsOutBreaksDownAndIsWrenchedBack()
         {
             Game.NewLevel();
-            ConfigEntryBase seconds = Config("RigRepairSeconds");
-            object before = seconds.BoxedValue;
-            seconds.BoxedValue = 30f;
+            ConfigEntry<float> seconds = Game.Config<float>("RigRepairSeconds");
+            float before = seconds.Value;
+            seconds.Value = 30f;
             try
             {
                 MiningRig rig = BuyRig();
@@ -158,7 +153,7 @@ namespace Tests
             }
             finally
             {
-                seconds.BoxedValue = before;
+                seconds.Value = before;
                 IncrementalScene.WorkStarted = false;
             }
         }

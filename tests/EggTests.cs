@@ -16,8 +16,7 @@ namespace Tests
     [Collection("Game")]
     public sealed class EggTests : IDisposable
     {
-        private static readonly Assembly Plugin =
-            AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "CrackEggstendedPlay");
+        private static readonly Assembly Plugin = Game.Plugin;
         private static readonly string PluginFolder = Path.GetDirectoryName(Host.PluginPath);
         private static int _slot = 40;
         private readonly int _oldSlot = SaveSlots.SelectedSlot;
@@ -41,9 +40,7 @@ namespace Tests
             RunRecord.RunId = _oldRun;
         }
 
-        private static ConfigEntry<T> Entry<T>(string name) =>
-            (ConfigEntry<T>)Plugin.GetType("CrackEggstendedPlay.EggstendedPlayPlugin")
-                .GetField(name, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+        private static ConfigEntry<T> Entry<T>(string name) => Game.Config<T>(name);
 
         private void Set<T>(string name, T value)
         {

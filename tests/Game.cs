@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using BepInEx.Configuration;
 using BepInEx.Logging;
 using Example;
 using Mirror;
@@ -68,6 +70,15 @@ namespace Tests
         }
 
         public static bool Logged(string text) => Log.Any(l => l != null && l.Contains(text));
+
+        /// <summary>The plug-in's assembly, as the host loaded it.</summary>
+        public static Assembly Plugin =>
+            AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "CrackEggstendedPlay");
+
+        /// <summary>One of the plug-in's config entries, by the name of the field that holds it.</summary>
+        public static ConfigEntry<T> Config<T>(string field) =>
+            (ConfigEntry<T>)Plugin.GetType("CrackEggstendedPlay.EggstendedPlayPlugin")
+                .GetField(field, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
     }
 
     [CollectionDefinition("Game")]

@@ -152,9 +152,8 @@ namespace Tests
         [Fact]
         public void DisabledShopKeepsTheGamesSixCatalogs()
         {
-            var entry = Traverse.CreateWithType("CrackEggstendedPlay.EggstendedPlayPlugin").Field("ShopEnabled");
-            Traverse value = Traverse.Create(entry.GetValue()).Property("Value");
-            value.SetValue(false);
+            var enabled = Game.Config<bool>("ShopEnabled");
+            enabled.Value = false;
             try
             {
                 Game.NewLevel();
@@ -165,7 +164,7 @@ namespace Tests
             }
             finally
             {
-                value.SetValue(true);
+                enabled.Value = true;
                 Game.NewLevel();
             }
         }
