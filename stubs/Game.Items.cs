@@ -315,11 +315,11 @@ public static partial class StoryLevel
         box.isTrigger = true;
         box.size = new Vector3(1f, 1f, 1f);
         GameObject reader = Child(machine.transform, "BadgeReader", typeof(NetworkIdentity), typeof(BadgeReader));
-        machine.SetActive(false);
-        DepositMachine deposit = machine.AddComponent<DepositMachine>();
-        Set(deposit, "detectionTrigger", trigger.GetComponent<DepositTrigger>());
-        Set(deposit, "badgeReader", reader.GetComponent<BadgeReader>());
-        machine.SetActive(true);
+        Place<DepositMachine>(machine, deposit =>
+        {
+            Set(deposit, "detectionTrigger", trigger.GetComponent<DepositTrigger>());
+            Set(deposit, "badgeReader", reader.GetComponent<BadgeReader>());
+        });
 
         // The crew's ID badge, which opens the deposit belt.
         PlayerItemHolder holder = Player.Local != null ? Player.Local.GetComponent<PlayerItemHolder>() : null;

@@ -44,6 +44,18 @@ public static partial class StoryLevel
         return go;
     }
 
+    /// <summary>
+    /// Adds a component whose serialized fields are filled before it wakes, as a scene file's are.
+    /// </summary>
+    public static T Place<T>(GameObject go, Action<T> fill) where T : Component
+    {
+        go.SetActive(false);
+        T component = go.AddComponent<T>();
+        fill(component);
+        go.SetActive(true);
+        return component;
+    }
+
     /// <summary>A mesh renderer with a unit cube mesh and the given material.</summary>
     public static MeshRenderer Mesh(Transform parent, string name, Material material, Vector3 size)
     {

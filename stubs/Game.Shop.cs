@@ -284,20 +284,13 @@ public static partial class StoryLevel
         var screen = new GameObject("ShopScreen", typeof(RectTransform), typeof(Canvas));
         GameObject sidebar = Child(screen.transform, "Sidebar", typeof(RectTransform));
         GameObject list = Child(sidebar.transform, "CatalogList", typeof(RectTransform));
-        screen.SetActive(false);
-        ShopApp app = screen.AddComponent<ShopApp>();
-        Set(app, "catalogs", catalogs);
-        Set(app, "catalogListContainer", list.GetComponent<RectTransform>());
-        screen.SetActive(true);
-
-        var state = new GameObject("ShopState", typeof(NetworkIdentity));
-        state.SetActive(false);
-        Set(state.AddComponent<ShopStateManager>(), "_catalogs", catalogs);
-        state.SetActive(true);
-
-        var tasks = new GameObject("DailyTaskManager", typeof(NetworkIdentity));
-        tasks.SetActive(false);
-        Set(tasks.AddComponent<DailyTaskManager>(), "_track", Resources.Load<WorkOrderTrack>(TrackPath));
-        tasks.SetActive(true);
+        Place<ShopApp>(screen, app =>
+        {
+            Set(app, "catalogs", catalogs);
+            Set(app, "catalogListContainer", list.GetComponent<RectTransform>());
+        });
+        Place<ShopStateManager>(new GameObject("ShopState", typeof(NetworkIdentity)), state => Set(state, "_catalogs", catalogs));
+        Place<DailyTaskManager>(new GameObject("DailyTaskManager", typeof(NetworkIdentity)),
+            tasks => Set(tasks, "_track", Resources.Load<WorkOrderTrack>(TrackPath)));
     }
 }
