@@ -33,7 +33,6 @@ namespace BepInEx
         public static string GameRootPath { get; set; } = Directory.GetCurrentDirectory();
         public static string BepInExRootPath => Path.Combine(GameRootPath, "BepInEx");
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
-        public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
     }
 
     public sealed class PluginInfo
@@ -172,8 +171,6 @@ namespace BepInEx.Configuration
         private readonly Dictionary<ConfigDefinition, ConfigEntryBase> _entries = new Dictionary<ConfigDefinition, ConfigEntryBase>();
         private readonly BepInPlugin _owner;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = configPath;
@@ -187,10 +184,6 @@ namespace BepInEx.Configuration
 
         /// <summary>Values read from the file whose keys nothing has bound yet.</summary>
         protected internal Dictionary<ConfigDefinition, string> OrphanedEntries { get; } = new Dictionary<ConfigDefinition, string>();
-
-        public IEnumerable<ConfigDefinition> Keys => _entries.Keys;
-        public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
-        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description = null)
         {
@@ -319,11 +312,8 @@ namespace BepInEx.Logging
         public string SourceName { get; }
 
         public void Log(LogLevel level, object data) => Logger.Write(this, new LogEventArgs(data, level, this));
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }

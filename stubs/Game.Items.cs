@@ -327,8 +327,5 @@ public static partial class StoryLevel
     }
 }
 
-/// <summary>The belt entrance's trigger: items entering it are handed to the machine.</summary>
-public class DepositTrigger : MonoBehaviour
-{
-    public void OnTriggerEnter(Collider other) => GetComponentInParent<DepositMachine>()?.HandleTriggerEnter(other);
-}
+/// <summary>The belt entrance's trigger.</summary>
+public class DepositTrigger : MonoBehaviour { }

@@ -259,7 +259,6 @@ public class ScaffoldSaveData
 public class PickupSaveData
 {
     public string kind;
-    public Vector3 position;
 }
 
 [Serializable]
@@ -573,7 +572,6 @@ public class CinematicSequence : MonoBehaviour
     public static bool AnyPlaying => FindObjectsByType<CinematicSequence>(FindObjectsSortMode.None).Any(c => c.IsPlaying);
 
     public bool IsPlaying { get; private set; }
-    public void Play() { IsPlaying = true; }
     public void Stop() { IsPlaying = false; }
 }
 
@@ -608,7 +606,6 @@ public class MusicDirector : MonoBehaviour
 public class GameMenu : MonoBehaviour
 {
     public bool IsOpen { get; private set; }
-    public void Open() { IsOpen = true; }
     public void Close() { IsOpen = false; }
 }
 
@@ -622,6 +619,4 @@ public class LabGateway : MonoBehaviour
         HasOpened = true;
         IsOpen = true;
     }
-
-    public void Close() { IsOpen = false; }
 }

@@ -12,9 +12,8 @@ namespace Mirror
     public interface NetworkMessage { }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SyncVarAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class CommandAttribute : Attribute { public bool requiresAuthority = true; }
+    [AttributeUsage(AttributeTargets.Method)] public sealed class CommandAttribute : Attribute { }
     [AttributeUsage(AttributeTargets.Method)] public sealed class ClientRpcAttribute : Attribute { }
-    [AttributeUsage(AttributeTargets.Method)] public sealed class ServerAttribute : Attribute { }
 
     public static class Writer<T>
     {
@@ -42,8 +41,6 @@ namespace Mirror
         private int _position;
 
         public NetworkReader(byte[] bytes) { _buffer = bytes; }
-
-        public int Remaining => _buffer.Length - _position;
 
         private int Take(int count)
         {
@@ -97,7 +94,6 @@ namespace Mirror
 
         public int connectionId { get; }
         public bool isReady { get; set; }
-        public bool isAuthenticated { get; set; } = true;
         public NetworkIdentity identity { get; set; }
 
         public abstract void Send<T>(T message) where T : struct, NetworkMessage;
@@ -180,12 +176,6 @@ namespace Mirror
                 if (conn.isReady) conn.Send(message);
         }
 
-        public static void SendToAll<T>(T message) where T : struct, NetworkMessage
-        {
-            if (!active) return;
-            foreach (NetworkConnectionToClient conn in new List<NetworkConnectionToClient>(connections.Values)) conn.Send(message);
-        }
-
         /// <summary>A packet from a client arrives on the server.</summary>
         public static void Receive(NetworkConnectionToClient conn, byte[] packet)
         {
@@ -195,8 +185,6 @@ namespace Mirror
             else Debug.LogWarning("NetworkServer: unknown message id " + id + " from connection " + conn.connectionId);
         }
 
-        public static void Spawn(GameObject obj) { }
-
         public static void Destroy(GameObject obj) => UnityEngine.Object.Destroy(obj);
     }
 
@@ -205,7 +193,6 @@ namespace Mirror
         private static readonly Dictionary<ushort, Action<NetworkReader>> Handlers = new Dictionary<ushort, Action<NetworkReader>>();
 
         public static bool active { get; private set; }
-        public static bool isConnected => active;
         public static bool ready { get; set; }
         public static NetworkConnectionToServer connection { get; private set; }
         public static NetworkIdentity localPlayer { get; set; }
@@ -259,21 +246,12 @@ namespace Mirror
 
         public uint netId => _netId != 0 ? _netId : (_netId = ++_nextNetId);
         public uint assetId { get; set; }
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
-        public bool isLocalPlayer => NetworkClient.localPlayer == this;
-        public NetworkConnectionToClient connectionToClient { get; set; }
     }
 
     public class NetworkBehaviour : MonoBehaviour
     {
         public NetworkIdentity netIdentity => GetComponent<NetworkIdentity>() ?? gameObject.AddComponent<NetworkIdentity>();
         public uint netId => netIdentity.netId;
-        public bool isServer => NetworkServer.active;
-        public bool isClient => NetworkClient.active;
-        public bool isLocalPlayer => netIdentity.isLocalPlayer;
-        public bool authority => isLocalPlayer;
-        public NetworkConnectionToClient connectionToClient => netIdentity.connectionToClient;
     }
 
     public class NetworkManager : MonoBehaviour

@@ -12,7 +12,6 @@ namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
     public enum FindObjectsInactive { Exclude, Include }
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -21,7 +20,6 @@ namespace UnityEngine
         internal bool destroyed;
 
         public string name { get; set; } = string.Empty;
-        public HideFlags hideFlags { get; set; }
 
         public int GetInstanceID() => _id;
 
@@ -35,14 +33,12 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object x, Object y) => !(x == y);
-        public static implicit operator bool(Object exists) => exists != null;
         public override bool Equals(object other) => other is Object o ? this == o : other is null && destroyed;
         public override int GetHashCode() => _id;
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         /// <summary>Takes effect at the end of the frame, as in Unity.</summary>
         public static void Destroy(Object obj) { if (obj != null) Engine.QueueDestroy(obj); }
-        public static void Destroy(Object obj, float t) { Destroy(obj); }
         public static void DestroyImmediate(Object obj) { if (obj != null) Engine.DestroyNow(obj); }
 
         public static void DontDestroyOnLoad(Object target)
@@ -52,11 +48,8 @@ namespace UnityEngine
         }
 
         public static T Instantiate<T>(T original) where T : Object => (T)Engine.Clone(original, null);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Engine.Clone(original, parent);
 
         public static T FindAnyObjectByType<T>() where T : Object => Engine.Find<T>(false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => Engine.Find<T>(false).FirstOrDefault();
-        public static T FindObjectOfType<T>() where T : Object => Engine.Find<T>(false).FirstOrDefault();
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => Engine.Find<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object =>
             Engine.Find<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
@@ -83,13 +76,11 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public Scene scene { get; internal set; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool isStatic { get; set; }
 
         public void SetActive(bool value)
         {
@@ -118,12 +109,8 @@ namespace UnityEngine
 
         public T GetComponent<T>() => transform.GetComponent<T>();
         public Component GetComponent(Type type) => transform.GetComponent(type);
-        public T[] GetComponents<T>() => transform.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
-        public bool CompareTag(string tag) => this.tag == tag;
 
         public static GameObject Find(string name) =>
             Engine.Find<Transform>(false).Select(t => t.gameObject).FirstOrDefault(g => g.name == name);
@@ -145,7 +132,6 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
 
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
 
@@ -157,7 +143,6 @@ namespace UnityEngine
         }
 
         public T[] GetComponents<T>() => gameObject.components.Where(c => !c.destroyed).OfType<T>().ToArray();
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
 
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
@@ -191,7 +176,7 @@ namespace UnityEngine
         public bool CompareTag(string tag) => gameObject.tag == tag;
     }
 
-    public class Transform : Component, IEnumerable
+    public class Transform : Component
     {
         internal readonly List<Transform> children = new List<Transform>();
         private Transform _parent;
@@ -209,9 +194,6 @@ namespace UnityEngine
         public Transform root => _parent == null ? this : _parent.root;
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToList().GetEnumerator();
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -249,10 +231,7 @@ namespace UnityEngine
             set => localRotation = _parent == null ? value : Quaternion.Inverse(_parent.rotation) * value;
         }
 
-        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value.x, value.y, value.z); }
         public Vector3 forward => rotation * Vector3.forward;
-        public Vector3 right => rotation * Vector3.right;
-        public Vector3 up => rotation * Vector3.up;
 
         public Vector3 TransformPoint(Vector3 point) => position + rotation * Vector3.Scale(lossyScale, point);
 
@@ -263,15 +242,12 @@ namespace UnityEngine
             return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
         }
 
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-
         public Vector3 InverseTransformVector(Vector3 vector)
         {
             Vector3 local = Quaternion.Inverse(rotation) * vector;
             Vector3 s = lossyScale;
             return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
         }
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
 
         public void SetPositionAndRotation(Vector3 position, Quaternion rotation)
         {
@@ -286,15 +262,6 @@ namespace UnityEngine
             _parent.children.Add(this);
         }
 
-        public void SetAsFirstSibling()
-        {
-            if (_parent == null) return;
-            _parent.children.Remove(this);
-            _parent.children.Insert(0, this);
-        }
-
-        public int GetSiblingIndex() => _parent == null ? 0 : _parent.children.IndexOf(this);
-
         /// <summary>Finds a direct child by name, or a path of names separated by '/'.</summary>
         public Transform Find(string n)
         {
@@ -305,13 +272,6 @@ namespace UnityEngine
                 if (current == null) return null;
             }
             return current;
-        }
-
-        public bool IsChildOf(Transform p)
-        {
-            for (Transform t = this; t != null; t = t._parent)
-                if (t == p) return true;
-            return false;
         }
     }
 
@@ -346,29 +306,11 @@ namespace UnityEngine
             return coroutine;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null) return;
-            routine.done = true;
-            coroutines.Remove(routine);
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in coroutines) c.done = true;
             coroutines.Clear();
         }
-
-        public void Invoke(string methodName, float time) =>
-            StartCoroutine(InvokeLater(methodName, time));
-
-        private IEnumerator InvokeLater(string methodName, float time)
-        {
-            yield return new WaitForSeconds(time);
-            Engine.Call(this, methodName);
-        }
-
-        public static void print(object message) => Debug.Log(message);
     }
 
     public class ScriptableObject : Object
@@ -406,11 +348,8 @@ namespace UnityEngine
             switch (_waitingOn)
             {
                 case null: return true;
-                case WaitForSeconds w: return Time.time >= w.until;
                 case WaitForSecondsRealtime r: return Time.realtimeSinceStartup >= r.until;
-                case Coroutine c: return c.done;
                 case CustomYieldInstruction y: return !y.keepWaiting;
-                case AsyncOperation op: return op.isDone;
                 default: return true;
             }
         }
@@ -440,15 +379,13 @@ namespace UnityEngine
                     continue;
                 }
                 object current = top.Current;
-                if (current is IEnumerator nested && !(current is CustomYieldInstruction))
+                if (current is IEnumerator nested)
                 {
                     _stack.Push(nested);
                     continue;
                 }
-                if (current is WaitForSeconds w) w.until = Time.time + w.seconds;
                 if (current is WaitForSecondsRealtime r) r.until = Time.realtimeSinceStartup + r.waitTime;
                 _waitingOn = current;
-                if (current is Coroutine c && c.done) continue;
                 return;
             }
             done = true;
@@ -456,19 +393,9 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float seconds;
-        internal float until;
-        public WaitForSeconds(float seconds) { this.seconds = seconds; }
-    }
-
-    public abstract class CustomYieldInstruction : IEnumerator
+    public abstract class CustomYieldInstruction
     {
         public abstract bool keepWaiting { get; }
-        public object Current => null;
-        public bool MoveNext() => keepWaiting;
-        public void Reset() { }
     }
 
     public sealed class WaitForSecondsRealtime : CustomYieldInstruction
@@ -477,18 +404,6 @@ namespace UnityEngine
         public WaitForSecondsRealtime(float time) { waitTime = time; }
         public float waitTime { get; set; }
         public override bool keepWaiting => Time.realtimeSinceStartup < until;
-    }
-
-    public sealed class WaitUntil : CustomYieldInstruction
-    {
-        private readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-        public override bool keepWaiting => !_predicate();
-    }
-
-    public class AsyncOperation : YieldInstruction
-    {
-        public bool isDone { get; internal set; } = true;
     }
 
     public static class Time
@@ -501,7 +416,6 @@ namespace UnityEngine
         public static double timeAsDouble => time;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
     }
 
     /// <summary>
@@ -680,25 +594,7 @@ namespace UnityEngine
             PendingDestroy.Clear();
         }
 
-        internal static Object Clone(Object original, Transform parent)
-        {
-            switch (original)
-            {
-                case GameObject go:
-                    return CloneRoot(go, parent);
-                case Component c:
-                    return CloneRoot(c.gameObject, parent).GetComponent(c.GetType());
-                case Material m:
-                    return new Material(m);
-                default:
-                {
-                    var copy = (Object)Activator.CreateInstance(original.GetType(), true);
-                    CopyFields(original, copy, null);
-                    copy.name = original.name;
-                    return copy;
-                }
-            }
-        }
+        internal static Object Clone(Object original, Transform parent) => CloneRoot((GameObject)original, parent);
 
         /// <summary>
         /// Copies the hierarchy, points references inside it at the copies, as Unity does, and only
@@ -750,7 +646,7 @@ namespace UnityEngine
                 {
                     if (f.IsInitOnly || f.DeclaringType == typeof(Component) || f.DeclaringType == typeof(MonoBehaviour)) continue;
                     object value = f.GetValue(from);
-                    if (map != null && value is Object o && map.TryGetValue(o, out Object mapped)) value = mapped;
+                    if (value is Object o && map.TryGetValue(o, out Object mapped)) value = mapped;
                     f.SetValue(to, value);
                 }
         }
@@ -788,14 +684,6 @@ namespace UnityEngine.SceneManagement
         internal int handle;
         public string name { get; internal set; }
         public bool IsValid() => handle != 0;
-        public bool isLoaded => handle != 0 && handle == SceneManager.GetActiveScene().handle;
-        public int buildIndex => 1;
-        public GameObject[] GetRootGameObjects()
-        {
-            int h = handle;
-            return Object.FindObjectsByType<Transform>(FindObjectsInactive.Include, FindObjectsSortMode.None)
-                .Where(t => t.parent == null && t.gameObject.scene.handle == h).Select(t => t.gameObject).ToArray();
-        }
     }
 
     public static class SceneManager
@@ -834,24 +722,5 @@ namespace UnityEngine.SceneManagement
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
-    public delegate void UnityAction<T0>(T0 arg0);
     public delegate void UnityAction<T0, T1>(T0 arg0, T1 arg1);
-
-    public class UnityEvent
-    {
-        private readonly List<UnityAction> _calls = new List<UnityAction>();
-        public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
-        public void RemoveAllListeners() => _calls.Clear();
-        public void Invoke() { foreach (UnityAction call in _calls.ToArray()) call(); }
-    }
-
-    public class UnityEvent<T0>
-    {
-        private readonly List<UnityAction<T0>> _calls = new List<UnityAction<T0>>();
-        public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
-        public void Invoke(T0 arg0) { foreach (UnityAction<T0> call in _calls.ToArray()) call(arg0); }
-    }
 }

@@ -18,14 +18,12 @@ namespace UnityEngine
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public enum CursorLockMode { None, Locked, Confined }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
 
     public static class Application
     {
         public static RuntimePlatform platform =>
             System.Runtime.InteropServices.RuntimeInformation.IsOSPlatform(System.Runtime.InteropServices.OSPlatform.Windows)
                 ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
-        public static bool isPlaying => true;
         public static string persistentDataPath { get; set; } = Path.Combine(Directory.GetCurrentDirectory(), "SaveData");
     }
 
@@ -38,9 +36,7 @@ namespace UnityEngine
     {
         /// <summary>Where the engine's own log lines go; the host points it at its output.</summary>
         public static Action<string> Sink = Console.WriteLine;
-        public static void Log(object message) => Sink?.Invoke(message?.ToString());
         public static void LogWarning(object message) => Sink?.Invoke("Warning: " + message);
-        public static void LogError(object message) => Sink?.Invoke("Error: " + message);
         public static void LogException(Exception exception) => Sink?.Invoke("Exception: " + exception);
     }
 
@@ -146,8 +142,6 @@ namespace UnityEngine
         public Shader shader { get; set; }
         public int renderQueue { get; set; } = 2000;
         public string[] shaderKeywords { get; set; } = new string[0];
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
 
         public void EnableKeyword(string keyword)
         {
@@ -161,7 +155,6 @@ namespace UnityEngine
         public void SetFloat(string name, float value) => _floats[name] = value;
         public void SetFloat(int nameID, float value) => SetFloat(Shader.NameOf(nameID), value);
         public float GetFloat(string name) => _floats.TryGetValue(name, out float f) ? f : 0f;
-        public float GetFloat(int nameID) => GetFloat(Shader.NameOf(nameID));
         public void SetTexture(string name, Texture value) => _textures[name] = value;
         public Texture GetTexture(string name) => _textures.TryGetValue(name, out Texture t) ? t : null;
     }
@@ -204,9 +197,6 @@ namespace UnityEngine
             Array.Copy(colors, _pixels, colors.Length);
         }
 
-        public Color GetPixel(int x, int y) => _pixels[y * width + x];
-        public void SetPixel(int x, int y, Color color) => _pixels[y * width + x] = color;
-        public void Apply() { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
     }
 
@@ -232,10 +222,7 @@ namespace UnityEngine
         }
     }
 
-    public class Sprite : Object
-    {
-        public Texture2D texture { get; set; }
-    }
+    public class Sprite : Object { }
 
     public class Mesh : Object
     {
@@ -245,7 +232,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public class Renderer : Component
@@ -260,7 +246,6 @@ namespace UnityEngine
         }
         public Material material { get => sharedMaterial; set => sharedMaterial = value; }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
-        public Material[] materials { get => sharedMaterials; set => sharedMaterials = value; }
         public uint renderingLayerMask { get; set; } = 1;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
@@ -282,7 +267,6 @@ namespace UnityEngine
     }
 
     public class MeshRenderer : Renderer { }
-    public class SkinnedMeshRenderer : Renderer { }
 
     public class Camera : Behaviour
     {
@@ -308,8 +292,6 @@ namespace UnityEngine
         public bool rebound { get; private set; }
         public void Rebind() { rebound = true; }
         public void Update(float deltaTime) { }
-        public void SetTrigger(string name) { }
-        public void SetBool(string name, bool value) { }
     }
 
     public class ParticleSystem : Component
@@ -346,7 +328,6 @@ namespace UnityEngine
 
         public T LoadAsset<T>(string name) where T : Object => _assets.OfType<T>().FirstOrDefault(a => a.name == name);
         public T[] LoadAllAssets<T>() where T : Object => _assets.OfType<T>().ToArray();
-        public void Unload(bool unloadAllLoadedObjects) { }
     }
 
     // ---- Physics --------------------------------------------------------------
@@ -355,7 +336,6 @@ namespace UnityEngine
     {
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
         /// <summary>World bounds; each shape gives its local box.</summary>
         public Bounds bounds
@@ -404,30 +384,18 @@ namespace UnityEngine
         }
     }
 
-    public class MeshCollider : Collider
-    {
-        public Mesh sharedMesh { get; set; }
-        internal override Bounds LocalBounds() => sharedMesh != null ? sharedMesh.bounds : base.LocalBounds();
-    }
-
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
         public bool useGravity { get; set; } = true;
         public Vector3 linearVelocity { get; set; }
-        public Vector3 velocity { get => linearVelocity; set => linearVelocity = value; }
         public Vector3 angularVelocity { get; set; }
-        public float mass { get; set; } = 1f;
-        public void AddForce(Vector3 force, ForceMode mode) { linearVelocity += force / mass; }
     }
 
     public struct RaycastHit
     {
         public Collider collider { get; set; }
         public Vector3 point { get; set; }
-        public Vector3 normal { get; set; }
-        public float distance { get; set; }
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public static class Physics

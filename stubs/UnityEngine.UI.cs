@@ -2,7 +2,6 @@
 // and LeanTween: plain components that keep the values the plug-in sets, and input state that a
 // host or test can press. Not the real packages' code.
 using System.Collections.Generic;
-using UnityEngine.Events;
 
 namespace UnityEngine
 {
@@ -24,7 +23,6 @@ namespace UnityEngine
         public RenderMode renderMode { get; set; }
         public bool overrideSorting { get; set; }
         public int sortingOrder { get; set; }
-        public Camera worldCamera { get; set; }
     }
 
     public class CanvasGroup : Behaviour
@@ -43,24 +41,14 @@ namespace UnityEngine.UI
     {
         public Color color { get; set; } = Color.white;
         public bool raycastTarget { get; set; } = true;
-        public RectTransform rectTransform => transform as RectTransform;
     }
 
     public class MaskableGraphic : Graphic { }
 
-    public class Image : MaskableGraphic
-    {
-        public Sprite sprite { get; set; }
-    }
-
-    public class Text : MaskableGraphic
-    {
-        public string text { get; set; }
-    }
+    public class Image : MaskableGraphic { }
 
     public class Button : Behaviour
     {
-        public UnityEvent onClick { get; } = new UnityEvent();
         public bool interactable { get; set; } = true;
     }
 
@@ -76,14 +64,12 @@ namespace UnityEngine.UI
         public bool childControlWidth { get; set; }
         public bool childForceExpandHeight { get; set; } = true;
         public bool childForceExpandWidth { get; set; } = true;
-        public float spacing { get; set; }
     }
 
     public class ContentSizeFitter : Behaviour
     {
         public enum FitMode { Unconstrained, MinSize, PreferredSize }
         public FitMode verticalFit { get; set; }
-        public FitMode horizontalFit { get; set; }
     }
 
     public class ScrollRect : Behaviour
@@ -115,8 +101,6 @@ namespace TMPro
         public TMP_FontAsset font { get; set; }
         public float fontSize { get; set; } = 36f;
         public TextAlignmentOptions alignment { get; set; } = TextAlignmentOptions.TopLeft;
-        public bool enableWordWrapping { get; set; } = true;
-        public bool enableAutoSizing { get; set; }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
@@ -131,15 +115,13 @@ namespace UnityEngine.InputSystem
         public class ButtonControl
         {
             public bool isPressed { get; set; }
-            public bool wasPressedThisFrame { get; set; }
-        }
+            }
     }
 
     public class Keyboard
     {
         public static Keyboard current { get; set; } = new Keyboard();
         public Controls.ButtonControl spaceKey { get; } = new Controls.ButtonControl();
-        public Controls.ButtonControl eKey { get; } = new Controls.ButtonControl();
     }
 
     public class Gamepad
