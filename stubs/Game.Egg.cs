@@ -1,6 +1,7 @@
 // Stand-in for the game's egg: its mesh generator, terrain and terrain types, shell manager, stand,
-// claw intro, vitals, skin, world seed, terrain sync, event director and support spikes. Each method
-// does the plain thing its name says. Written from the plug-in's calls; not the game's code.
+// claw intro, vitals, skin, world seed, terrain and shell sync, event director, egg recipes, and the
+// egg the level places. Each method does the plain thing its name says. Written from the plug-in's
+// calls; not the game's code.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -83,7 +84,7 @@ public class EggTerrain : MonoBehaviour
         LayoutSalt = WorldSeed.EggSalt("EggTerrain");
     }
 
-    public TerrainType GetTerrainTypeAt(Vector3 worldPosition) => TypeRegistry.GetType(0);
+    public TerrainType GetTerrainTypeAt(Vector3 worldPosition) => null;
 
     public void ApplyRecipeGrid(Vector3Int chunks)
     {
@@ -213,10 +214,7 @@ public class EggTerrainSync : NetworkBehaviour
 {
     public int MinedLayerReports { get; private set; }
 
-    public void ServerRigDig(Vector3 center, float radius, float strength, TerrainType[] types, Action<float, int> onDug)
-    {
-        onDug?.Invoke(strength, types != null && types.Length > 0 ? 0 : -1);
-    }
+    public void ServerRigDig(Vector3 center, float radius, float strength, TerrainType[] types, Action<float, int> onDug) { }
 
     public void ServerSpawnFleshPickup(Vector3 position, Vector3 normal, float amount, byte type) { }
 

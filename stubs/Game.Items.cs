@@ -1,7 +1,7 @@
-// Stand-in for the game's items, tools and shop: held items and their info attributes, the mining
-// rig, wrench, buckets, badges and readers, the deposit machine, tool tiers, shop catalogs and the
-// daily work orders. Each method does the plain thing its name says. Written from the plug-in's
-// calls; not the game's code.
+// Stand-in for the game's items: held items and their info attributes, the mining rig, wrench,
+// buckets, support spikes, badges and readers, the deposit machine with its pickup trigger, the tank,
+// the tool rack's cargo bed, and the deposit machine the level places. Each method does the plain
+// thing its name says. Written from the plug-in's calls; not the game's code.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -69,7 +69,7 @@ public class MiningRig : HeldItem
     [SyncVar] private bool _done;
     [SyncVar] private bool _planted;
     private float _detachAt;
-    private HashSet<int> _spentSpots = new HashSet<int>();
+    private HashSet<int> _spentSpots;
     private bool _floorBitten;
     private float _biteAt;
     private Vector3 _spotSurface;
@@ -94,20 +94,20 @@ public class MiningRig : HeldItem
         transform.position = spot;
     }
 
-    public bool ServerBinSpot(Vector3 near, out MiningRig owner) { owner = this; return true; }
+    public bool ServerBinSpot(Vector3 near, out MiningRig owner) { owner = null; return false; }
     public void BuildBin() { }
     public void RebuildHose() { }
     public void AddToBin(int type, int amount, float value) { }
     public void OnDug(float amount, int layer, int type) { }
     public void ServerDig() { }
     public void ServerTakeShell() { }
-    public bool FleshUnder(Vector3 from, Vector3 direction, float reach, out Vector3 hit) { hit = from + direction * reach; return false; }
+    public bool FleshUnder(Vector3 from, Vector3 direction, float reach, out Vector3 hit) { hit = default; return false; }
     public void UpdateLegs() { }
     private void Update() { UpdateLegs(); }
-    public void ServerFinish() { _done = true; }
+    public void ServerFinish() { }
     public void ServerSweepForLeftovers() { }
     public void ServerRegrow() { }
-    public void ServerAutoDetach() { ServerPopOff(false); }
+    public void ServerAutoDetach() { }
     public void ServerLeaveTank() { }
 
     /// <summary>Detaches the rig from the egg; it falls loose where it stood.</summary>
@@ -119,10 +119,7 @@ public class MiningRig : HeldItem
         Detaches++;
     }
 
-    public void ApplyItemSaveData(Dictionary<string, string> data)
-    {
-        if (data != null && data.TryGetValue("durability", out string d)) _durability = int.Parse(d);
-    }
+    public void ApplyItemSaveData(Dictionary<string, string> data) { }
 }
 
 public class Wrench : HeldItem

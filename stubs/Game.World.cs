@@ -1,7 +1,7 @@
 // Stand-in for the game's world and flow: game manager, players and beds, network manager, day and
 // break manager, saving, run record, localisation, tips, waypoints, the PA, the console, agitation,
-// finance, cinematics, eyelids, music, menu and the creature warning. Each method does the plain
-// thing its name says. Written from the plug-in's calls; not the game's code.
+// finance, shift summary, achievements, cinematics, eyelids, music, menu and the lab gateway. Each
+// method does the plain thing its name says. Written from the plug-in's calls; not the game's code.
 using System;
 using System.Collections;
 using System.Collections.Generic;
