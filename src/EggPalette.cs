@@ -515,6 +515,7 @@ namespace CrackEggstendedPlay
                     "[Shell] unknown palette '" + value + "'; using " + Robin + ". Known: "
                     + string.Join(", ", Presets) + ".");
                 value = Robin;
+                chosen = Robin;
                 look = Looks[Robin];
             }
 

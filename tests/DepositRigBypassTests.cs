@@ -22,19 +22,6 @@ namespace Tests
         private static PlayerItemHolder Holder => Player.Local.GetComponent<PlayerItemHolder>();
         private static CreatureWarningDirector Director => CreatureWarningDirector.instance;
 
-        /// <summary>A bucket of five bone units set down at a point.</summary>
-        private static Bucket DropBucket(Vector3 at)
-        {
-            var go = new GameObject("Bucket", typeof(NetworkIdentity), typeof(BoxCollider), typeof(Bucket));
-            go.transform.position = at;
-            go.GetComponent<BoxCollider>().size = Vector3.one * 0.3f;
-            Bucket bucket = go.GetComponent<Bucket>();
-            bucket.CurrentUnits = 5;
-            bucket.ResourceData = ScriptableObject.CreateInstance<ResourceData>();
-            bucket.ResourceData.resourceType = ResourceType.Bone;
-            return bucket;
-        }
-
         // J23: the machine's OnEnable grows its trigger; a bucket beside the game's own box is taken.
         [Fact]
         public void BeltReachGrowsTheTriggerAndTakesABucketBesideIt()
@@ -42,8 +29,7 @@ namespace Tests
             Game.NewLevel();
             Assert.Equal((3f, 1f, 3f), (PickupTrigger.size.x, PickupTrigger.size.y, PickupTrigger.size.z));
             Holder.Badge.InsertIntoReader(Machine.GetComponentInChildren<BadgeReader>());
-            Bucket bucket = DropBucket(new Vector3(11.2f, 0.5f, 1f));
-            Host.Run(0.3f);
+            Bucket bucket = Game.DropBucket(ResourceType.Bone, 5, new Vector3(11.2f, 0.5f, 1f));
             Assert.Equal(ResourceType.Bone, Machine.Deposits.Single().resource);
             Assert.True(bucket == null);
         }
@@ -61,8 +47,7 @@ namespace Tests
             Assert.Equal(1f, PickupTrigger.size.x);
             Assert.Single(PickupTrigger.GetComponents<MonoBehaviour>());
             Holder.Badge.InsertIntoReader(Machine.GetComponentInChildren<BadgeReader>());
-            DropBucket(new Vector3(11.2f, 0.5f, 1f));
-            Host.Run(0.3f);
+            Game.DropBucket(ResourceType.Bone, 5, new Vector3(11.2f, 0.5f, 1f));
             Assert.Empty(Machine.Deposits);
         }
 
@@ -74,13 +59,11 @@ namespace Tests
             Holder.Badge.InsertIntoReader(Machine.GetComponentInChildren<BadgeReader>());
             Holder.Badge.ReturnFromReader();
             Assert.False(Machine.BeltRunning);
-            DropBucket(new Vector3(10f, 0.5f, 1f));
-            Host.Run(0.3f);
+            Game.DropBucket(ResourceType.Bone, 5, new Vector3(10f, 0.5f, 1f));
             Assert.Single(Machine.Deposits);
             Assert.Equal(0, Machine.Refused);
             Engine.Run(30f, 0.5f);
-            DropBucket(new Vector3(10f, 0.5f, 1f));
-            Host.Run(0.3f);
+            Game.DropBucket(ResourceType.Bone, 5, new Vector3(10f, 0.5f, 1f));
             Assert.Single(Machine.Deposits);
             Assert.True(Machine.Refused > 0);
         }
@@ -90,8 +73,7 @@ namespace Tests
         {
             Game.NewLevel();
             Machine.ServerOnBadgeChanged(false);
-            DropBucket(new Vector3(10f, 0.5f, 1f));
-            Host.Run(0.3f);
+            Game.DropBucket(ResourceType.Bone, 5, new Vector3(10f, 0.5f, 1f));
             Assert.Empty(Machine.Deposits);
             Assert.True(Machine.Refused > 0);
         }
@@ -162,26 +144,14 @@ namespace Tests
         [Fact]
         public void OvertimeResetDetachesPlantedRigs()
         {
-            int slot = SaveSlots.SelectedSlot;
-            string run = RunRecord.RunId;
-            try
-            {
-                // An empty save slot of its own, as the reset saves and loads the world.
-                SaveSlots.SelectedSlot = 70;
-                Game.NewLevel();
-                MiningRig rig = BuyRig();
-                rig.ServerPlant(new Vector3(0f, 2f, 3f));
-                Game.Type("DOUBLESHIFT");
-                Game.Type("EGG TOSS");
-                Host.Run(8f);
-                Assert.Equal((false, 1), (rig.IsPlanted, rig.Detaches));
-                Assert.True(Game.Logged("[Rig] detached 1 planted rig(s)."));
-            }
-            finally
-            {
-                SaveSlots.SelectedSlot = slot;
-                RunRecord.RunId = run;
-            }
+            // An empty save slot of its own, as the reset saves and loads the world.
+            using var slot = new PrivateSlot();
+            Game.NewLevel();
+            MiningRig rig = BuyRig();
+            rig.ServerPlant(new Vector3(0f, 2f, 3f));
+            Game.Toss();
+            Assert.Equal((false, 1), (rig.IsPlanted, rig.Detaches));
+            Assert.True(Game.Logged("[Rig] detached 1 planted rig(s)."));
         }
 
         private static Interactable Reader => Assert.Single(UnityEngine.Object.FindObjectsByType<Interactable>(FindObjectsSortMode.None));

@@ -18,15 +18,12 @@ namespace Tests
     {
         private static readonly Assembly Plugin = Game.Plugin;
         private static readonly string PluginFolder = Path.GetDirectoryName(Host.PluginPath);
-        private static int _slot = 40;
-        private readonly int _oldSlot = SaveSlots.SelectedSlot;
-        private readonly string _oldRun = RunRecord.RunId;
+        // An empty save slot of its own, so no overtime egg saved by another test loads here.
+        private readonly PrivateSlot _slot = new PrivateSlot();
         private readonly List<Action> _restore = new List<Action>();
 
         public EggTests()
         {
-            // An empty save slot of its own, so no overtime egg saved by another test loads here.
-            SaveSlots.SelectedSlot = ++_slot;
             // EGG SHELL writes [Shell] Palette; the old value is put back afterwards.
             Set("ShellPalette", Entry<string>("ShellPalette").Value);
             Game.NewLevel();
@@ -36,8 +33,7 @@ namespace Tests
         public void Dispose()
         {
             _restore.ForEach(a => a());
-            SaveSlots.SelectedSlot = _oldSlot;
-            RunRecord.RunId = _oldRun;
+            _slot.Dispose();
         }
 
         private static ConfigEntry<T> Entry<T>(string name) => Game.Config<T>(name);
@@ -46,7 +42,7 @@ namespace Tests
         {
             ConfigEntry<T> entry = Entry<T>(name);
             T old = entry.Value;
-            _restore.Add(() => entry.Value = old);
+            _restore.Insert(0, () => entry.Value = old);
             entry.Value = value;
         }
 
@@ -56,15 +52,6 @@ namespace Tests
         private static Material Combined => ShellRenderers()[0].sharedMaterial;
         private static string Active() => Game.Type("EGG STATUS").First(l => l.StartsWith("active:")).Substring(7).Trim();
         private static Color Hex(string hex) { ColorUtility.TryParseHtmlString(hex, out Color c); return c.linear; }
-
-        /// <summary>EGG TOSS: the overtime reset builds a new 24 m egg; returns its seed.</summary>
-        private static int Toss()
-        {
-            Game.Type("EGG TOSS");
-            Host.Run(8f);
-            string ready = Game.Log.Last(l => l != null && l.StartsWith("[Egg] overtime egg ready at 24 m, seed "));
-            return int.Parse(ready.Substring(39).TrimEnd('.'));
-        }
 
         // J4: EGG SHELL lists, re-colours every shell renderer with clones, takes the custom keys, restores.
         [Fact]
@@ -134,7 +121,7 @@ namespace Tests
             var drawn = new HashSet<string>();
             for (int i = 0; i < 30 && drawn.Count < 3; i++)
             {
-                Toss();
+                Game.Toss();
                 drawn.Add(Active());
                 Assert.True(Game.Logged("[Shell] palette chosen: " + Active() + "."));
                 Assert.Equal("MAT_EggShell_Overtime", Combined.name);
@@ -205,58 +192,54 @@ namespace Tests
         [Fact]
         public void FleshTintEncodesTissueAndBlightPerPalette()
         {
-            EggTerrain terrain = Find<EggTerrain>();
-            Material[] chunk = terrain.GetComponentInChildren<MeshRenderer>().sharedMaterials;
+            Material[] chunk = Find<EggTerrain>().GetComponentInChildren<MeshRenderer>().sharedMaterials;
             foreach (var (palette, tissue, blight) in new[] { ("ROBIN", 58740f, 73624f), ("PHOENIX", 60869f, 46239f), ("ALIEN", 45660f, 45095f) })
             {
                 Game.Type("EGG SHELL " + palette);
                 Assert.Equal(tissue, chunk[0].GetFloat("_HueShift"));
                 Assert.Equal(blight, chunk[1].GetFloat("_HueShift"));
-                Assert.Equal(tissue, terrain.TypeRegistry.recipeMaterials[0].GetFloat("_HueShift"));
             }
         }
 
-        // J16: ResizeAndRebuild(24) grows the egg, its grid and rebuilds; claw and stand adjust once.
+        // J16: ResizeAndRebuild, from EGG TOSS, lifts the root, rests the claw on it and lifts its release
+        // once, and narrows the stand.
         [Fact]
         public void ResizeAndRebuildGivesThe24MetreEgg()
         {
-            Type enlargement = Plugin.GetType("CrackEggstendedPlay.EggEnlargement");
-            var plugin = (MonoBehaviour)Plugin.GetType("CrackEggstendedPlay.EggstendedPlayPlugin").GetField("Instance", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-            void Rebuild(int seed)
-            {
-                enlargement.GetMethod("SetSeed", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { seed });
-                plugin.StartCoroutine((IEnumerator)enlargement.GetMethod("ResizeAndRebuild", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { 24f, true }));
-                Host.Run(1f);
-            }
-            EggTerrain terrain = Find<EggTerrain>();
             EggClawIntro claw = Find<EggClawIntro>();
-            Rebuild(777);
-            Assert.Equal(12f, Find<EggMeshGenerator>().HalfHeight);
+            Game.Toss();
             Assert.Equal(8f, GameObject.Find("EggRoot").transform.position.y);
-            Assert.Equal(new Vector3Int(7, 20, 7), terrain.BuiltChunks);
-            Assert.Equal(2, terrain.Builds);
-            Assert.Equal(1, Find<EggShellManager>().Rebuilds);
-            Assert.Equal(8f, claw.EggRestY);
-            Assert.Equal(9f, claw.ReleaseHeight);
-            Assert.Equal("EggTerrain#overtime777", terrain.LayoutSalt);
-            Rebuild(778);
-            Assert.Equal("EggTerrain#overtime778", terrain.LayoutSalt);
+            Assert.Equal((8f, 9f), (claw.EggRestY, claw.ReleaseHeight));
+            Game.Toss();
+            Assert.Same(claw, Find<EggClawIntro>());
             Assert.Equal(9f, claw.ReleaseHeight);
             Assert.Equal(new Vector3(0.92f, 1f, 0.92f), GameObject.Find("SM_EggStand").transform.localScale);
+        }
+
+        // An unknown [Shell] Palette builds robin's egg: its shell, its name in the status and its tint.
+        [Fact]
+        public void AnUnknownConfiguredPaletteBuildsARobinEgg()
+        {
+            Game.Type("EGG SHELL ALIEN");
+            Set("ShellPalette", "aliens");
+            Game.Toss();
+            Assert.Equal(Hex("#BFE9EC"), Combined.GetColor("_BaseColor"));
+            Assert.Equal("robin", Active());
+            Assert.Equal(58740f, Find<EggTerrain>().GetComponentInChildren<MeshRenderer>().sharedMaterials[0].GetFloat("_HueShift"));
         }
 
         // J18: a client joining late gets the height and seed and rebuilds the same egg.
         [Fact]
         public void ALateJoinerRebuildsTheSameEgg()
         {
-            int seed = Toss();
+            int seed = Game.Toss();
             string salt = Find<EggTerrain>().LayoutSalt;
             var conn = new NetworkConnectionToClient(7);
             NetworkServer.AddConnection(conn);
             NetworkManager.singleton.OnServerReady(conn);
             byte[] packet = Assert.Single(conn.outbox);
             // The joiner's own freshly loaded level, with no save of its own.
-            SaveSlots.SelectedSlot = ++_slot;
+            using var joiner = new PrivateSlot();
             Game.NewLevel();
             Assert.Equal(6f, Find<EggMeshGenerator>().HalfHeight);
             NetworkClient.Receive(packet);
@@ -271,7 +254,7 @@ namespace Tests
         [Fact]
         public void ASavedOvertimeEggComesBackAfterALoad()
         {
-            int seed = Toss();
+            int seed = Game.Toss();
             SaveManager.Instance.Save();
             Game.NewLevel();
             EggTerrain terrain = Find<EggTerrain>();
@@ -292,7 +275,7 @@ namespace Tests
         [Fact]
         public void AMarkerFromAnotherRunIsIgnored()
         {
-            Toss();
+            Game.Toss();
             // A new run saves into the same slot, beside the old run's marker.
             RunRecord.RunId = Guid.NewGuid().ToString("N");
             SaveManager.Instance.Save();

@@ -13,24 +13,17 @@ namespace Tests
     [Collection("Game")]
     public sealed class EndingTests : IDisposable
     {
-        private const int Slot = 5;
-        private readonly string _world;
+        private readonly PrivateSlot _slot = new PrivateSlot();
 
         public EndingTests()
         {
-            SaveSlots.SelectedSlot = Slot;
-            _world = SaveSlots.WorldPath(Slot);
-            Dispose();
-            SaveSlots.SelectedSlot = Slot;
             Game.NewLevel();
         }
 
         public void Dispose()
         {
             Keyboard.current.spaceKey.isPressed = false;
-            SaveSlots.SelectedSlot = 0;
-            string folder = Path.GetDirectoryName(_world);
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            _slot.Dispose();
         }
 
         private static T One<T>() where T : UnityEngine.Object => UnityEngine.Object.FindAnyObjectByType<T>();
@@ -44,7 +37,8 @@ namespace Tests
             Keyboard.current.spaceKey.isPressed = false;
         }
 
-        private static List<string> Toss()
+        /// <summary>EGG TOSS, unlocked first; returns what the console printed, with the reset just begun.</summary>
+        private static List<string> StartToss()
         {
             Game.Type("DOUBLESHIFT");
             return Game.Type("EGG TOSS");
@@ -55,13 +49,13 @@ namespace Tests
         public void HoldingSpaceSkipsTheCreditsAndResetsTheWorldIntoOvertime()
         {
             var cart = new VehicleSaveData { name = "Cart", position = new Vector3(30f, 0f, 0f) };
-            SaveFile.Write(_world, JsonUtility.ToJson(new WorldSaveData
+            SaveFile.Write(_slot.World, JsonUtility.ToJson(new WorldSaveData
             {
                 runId = RunRecord.RunId, scaffold = new ScaffoldSaveData { pieces = { Vector3.one } },
                 pickups = new List<PickupSaveData> { new PickupSaveData { kind = "Bucket" } },
                 removedDepositIndices = new List<int> { 2 }, vehicles = new List<VehicleSaveData> { cart },
             }), SaveFile.LocalHostId);
-            SaveFile.Write(SaveSlots.BaselinePath(Slot), JsonUtility.ToJson(new WorldSaveData
+            SaveFile.Write(SaveSlots.BaselinePath(SaveSlots.SelectedSlot), JsonUtility.ToJson(new WorldSaveData
             {
                 vehicles = new List<VehicleSaveData> { new VehicleSaveData { name = "Cart", position = Vector3.right } },
             }), SaveFile.LocalHostId);
@@ -78,14 +72,14 @@ namespace Tests
             Host.Run(8f);
 
             Assert.True(Game.Logged("[Overtime] world reset complete; waiting for the hatch."));
-            var saved = JsonUtility.FromJson<WorldSaveData>(File.ReadAllText(_world));
+            var saved = JsonUtility.FromJson<WorldSaveData>(File.ReadAllText(_slot.World));
             Assert.Equal(RunRecord.RunId, saved.runId);
             Assert.True(saved.egg == null && saved.scaffold == null && saved.pickups == null && saved.removedDepositIndices == null);
             Assert.Equal(Vector3.right, Assert.Single(saved.vehicles).position);
             Assert.Equal(12f, EggHalfHeight);
             Assert.Null(One<CartCargoBed>().slots.Single());
             Assert.False(One<TerrainSpike>().IsEmbedded);
-            string[] marker = File.ReadAllLines(_world + ".overtime");
+            string[] marker = File.ReadAllLines(_slot.World + ".overtime");
             Assert.Equal(new[] { RunRecord.RunId, "24" }, marker.Take(2));
             Assert.Equal("egg#overtime" + marker[2], WorldSeed.EggSalt("egg"));
             Assert.False(GameEndController.IsGameOver);
@@ -106,12 +100,12 @@ namespace Tests
         [Fact]
         public void EggTossResetsWithoutAnEndingAndRefusesASecondToss()
         {
-            Assert.Contains("Egg tossed: resetting the world and rebuilding the egg.", Toss());
+            Assert.Contains("Egg tossed: resetting the world and rebuilding the egg.", StartToss());
             Assert.Contains("A reset is already running.", Game.Type("EGG TOSS"));
             Host.Run(8f);
             Assert.True(Game.Logged("[Overtime] world reset complete; waiting for the hatch."));
             Assert.Equal(12f, EggHalfHeight);
-            Assert.True(File.Exists(_world + ".overtime"));
+            Assert.True(File.Exists(_slot.World + ".overtime"));
         }
 
         // J14: leaving at game over on the host starts the reset instead of the menu.
@@ -139,8 +133,7 @@ namespace Tests
         [Fact]
         public void StartWorkWithOvertimePendingPlaysTheDelivery()
         {
-            Toss();
-            Host.Run(8f);
+            Game.Toss();
             BreakManager work = BreakManager.instance;
             EggClawIntro claw = One<EggClawIntro>();
             work.StartWork();
@@ -200,8 +193,7 @@ namespace Tests
             foreach (KeyValuePair<string, string> text in texts)
                 Assert.Equal(text.Value, LocalizationManager.GetText(text.Key, null, text.Key));
 
-            Toss();
-            Host.Run(8f);
+            Game.Toss();
             ToolboxHintWaypoint hint = UnityEngine.Object.FindObjectsByType<ToolboxHintWaypoint>(FindObjectsInactive.Include, FindObjectsSortMode.None).Single();
             hint.enabled = true;
             int updates = hint.Updates;
@@ -214,7 +206,7 @@ namespace Tests
         [Fact]
         public void AnEndingDuringAResetQueuesNoSecondReset()
         {
-            Toss();
+            StartToss();
             One<GameEndController>().ServerEndGame(GameEnding.Eaten);
             Engine.Run(601f, 1f);
             Assert.False(Game.Logged("ending Eaten seen"));
@@ -228,10 +220,10 @@ namespace Tests
         public void ABlockedSaveAbortsTheReset()
         {
             SaveManager.Instance.SaveBlockedReason = "a player is in the vents";
-            Toss();
+            StartToss();
             Host.Run(4f);
             Assert.True(Game.Logged("[Overtime] saving is blocked: a player is in the vents; reset aborted."));
-            Assert.False(File.Exists(_world));
+            Assert.False(File.Exists(_slot.World));
             Assert.Equal(6f, EggHalfHeight);
             SaveManager.Instance.SaveBlockedReason = null;
             Assert.Contains("Egg tossed: resetting the world and rebuilding the egg.", Game.Type("EGG TOSS"));

@@ -71,6 +71,31 @@ namespace Tests
 
         public static bool Logged(string text) => Log.Any(l => l != null && l.Contains(text));
 
+        /// <summary>EGG TOSS, unlocked first, with the reset run until it waits for the hatch; returns the new egg's seed.</summary>
+        public static int Toss()
+        {
+            int from = Log.Count;
+            Type("DOUBLESHIFT");
+            Type("EGG TOSS");
+            for (int i = 0; i < 300 && !Log.Skip(from).Any(l => l != null && l.Contains("waiting for the hatch")); i++) Host.Run(0.1f);
+            string ready = Log.Skip(from).Last(l => l != null && l.StartsWith("[Egg] overtime egg ready at 24 m, seed "));
+            return int.Parse(ready.Substring(39).TrimEnd('.'));
+        }
+
+        /// <summary>A bucket of a resource set down at a point, and the frames in which the belt may take it.</summary>
+        public static Bucket DropBucket(ResourceType resource, int units, Vector3 at)
+        {
+            var go = new GameObject("Bucket", typeof(NetworkIdentity), typeof(BoxCollider), typeof(Bucket));
+            go.transform.position = at;
+            go.GetComponent<BoxCollider>().size = Vector3.one * 0.3f;
+            Bucket bucket = go.GetComponent<Bucket>();
+            bucket.CurrentUnits = units;
+            bucket.ResourceData = ScriptableObject.CreateInstance<ResourceData>();
+            bucket.ResourceData.resourceType = resource;
+            Host.Run(0.3f);
+            return bucket;
+        }
+
         /// <summary>The plug-in's assembly, as the host loaded it.</summary>
         public static Assembly Plugin =>
             AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "CrackEggstendedPlay");
@@ -79,6 +104,26 @@ namespace Tests
         public static ConfigEntry<T> Config<T>(string field) =>
             (ConfigEntry<T>)Plugin.GetType("CrackEggstendedPlay.EggstendedPlayPlugin")
                 .GetField(field, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
+    }
+
+    /// <summary>
+    /// An empty save slot of the test's own, selected until disposed; then its files go, and the slot
+    /// and run selected before come back.
+    /// </summary>
+    public sealed class PrivateSlot : IDisposable
+    {
+        private static int _last = 40;
+        private readonly int _oldSlot = SaveSlots.SelectedSlot;
+        private readonly string _oldRun = RunRecord.RunId;
+        public readonly string World = SaveSlots.WorldPath(SaveSlots.SelectedSlot = ++_last);
+
+        public void Dispose()
+        {
+            string folder = Path.GetDirectoryName(World);
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            SaveSlots.SelectedSlot = _oldSlot;
+            RunRecord.RunId = _oldRun;
+        }
     }
 
     [CollectionDefinition("Game")]

@@ -18,18 +18,16 @@ namespace Tests
 
         private static ShopCatalog[] Catalogs(ShopApp app) => Get<ShopCatalog[]>(app, "catalogs");
 
-        /// <summary>A bucket of the resource put on the deposit machine's belt, with a badge in its reader.</summary>
-        private static DepositMachine Deposit(ResourceType resource, int units)
+        /// <summary>The deposit machine, with a badge in its reader.</summary>
+        private static DepositMachine BadgedMachine()
         {
             var machine = Object.FindAnyObjectByType<DepositMachine>();
             Get<BadgeReader>(machine, "badgeReader").SetBadge(true);
-            var bucket = new GameObject("Bucket", typeof(BoxCollider), typeof(Bucket)).GetComponent<Bucket>();
-            bucket.CurrentUnits = units;
-            bucket.ResourceData = ScriptableObject.CreateInstance<ResourceData>();
-            bucket.ResourceData.resourceType = resource;
-            machine.HandleTriggerEnter(bucket.GetComponent<Collider>());
             return machine;
         }
+
+        /// <summary>A point on the deposit machine's belt.</summary>
+        private static readonly Vector3 Belt = new Vector3(10f, 0.5f, 1f);
 
         // J21: the level's shop and shop state wake with the four locked overtime catalogs.
         [Fact]
@@ -84,6 +82,8 @@ namespace Tests
         [Fact]
         public void HatchBeginsWorkOrdersThatDepositsFillAndLoadsKeep()
         {
+            // The toss and the save write a slot of this test's own.
+            using var slot = new PrivateSlot();
             Game.NewLevel();
             Game.NewLevel();
             var tasks = DailyTaskManager.instance;
@@ -91,44 +91,31 @@ namespace Tests
             Assert.Equal(11, keys.Length);
             Assert.Equal(keys.Length, keys.Distinct().Count());
 
-            // The toss and the save write the slot; it is put back as it was afterwards.
-            string slot = Path.GetDirectoryName(SaveSlots.WorldPath(SaveSlots.SelectedSlot));
-            Directory.CreateDirectory(slot);
-            var before = Directory.GetFiles(slot).ToDictionary(f => f, File.ReadAllBytes);
-            try
-            {
-                Game.Type("DOUBLESHIFT");
-                Game.Type("EGG TOSS");
-                for (int i = 0; i < 300 && !Game.Logged("waiting for the hatch"); i++) Host.Run(0.1f);
-                tasks = DailyTaskManager.instance;
-                Assert.NotEqual("WorkOrder_OvertimeShells", tasks.CurrentStep?.descriptionKey);
-                BreakManager.instance.StartWork();
-                Assert.Equal("WorkOrder_OvertimeShells", tasks.CurrentStep.descriptionKey);
-                Assert.Equal(100, tasks.StepTarget);
+            Game.Toss();
+            tasks = DailyTaskManager.instance;
+            Assert.NotEqual("WorkOrder_OvertimeShells", tasks.CurrentStep?.descriptionKey);
+            BreakManager.instance.StartWork();
+            Assert.Equal("WorkOrder_OvertimeShells", tasks.CurrentStep.descriptionKey);
+            Assert.Equal(100, tasks.StepTarget);
 
-                // The game's own Deliver report is skipped, so the bucket counts once.
-                Deposit(ResourceType.Shell, 60);
-                Assert.Equal(60, tasks.Progress);
-                Deposit(ResourceType.Shell, 60);
-                Assert.Contains("WorkOrder_OvertimeShells", tasks.Completed);
-                Assert.Equal("WorkOrder_OvertimeTissue", tasks.CurrentStep.descriptionKey);
-                Deposit(ResourceType.Meat, 30);
-                Assert.Equal(30, tasks.Progress);
+            // The game's own Deliver report is skipped, so the bucket counts once.
+            BadgedMachine();
+            Game.DropBucket(ResourceType.Shell, 60, Belt);
+            Assert.Equal(60, tasks.Progress);
+            Game.DropBucket(ResourceType.Shell, 60, Belt);
+            Assert.Contains("WorkOrder_OvertimeShells", tasks.Completed);
+            Assert.Equal("WorkOrder_OvertimeTissue", tasks.CurrentStep.descriptionKey);
+            Game.DropBucket(ResourceType.Meat, 30, Belt);
+            Assert.Equal(30, tasks.Progress);
 
-                SaveManager.Instance.Save();
-                Game.NewLevel();
-                SaveManager.Instance.LoadCheckpoint();
-                Host.Run(0.5f);
-                tasks = DailyTaskManager.instance;
-                Assert.Equal("WorkOrder_OvertimeTissue", tasks.CurrentStep.descriptionKey);
-                Assert.Equal(30, tasks.Progress);
-                Assert.Equal(100, tasks.StepTarget);
-            }
-            finally
-            {
-                foreach (string file in Directory.GetFiles(slot)) File.Delete(file);
-                foreach (var file in before) File.WriteAllBytes(file.Key, file.Value);
-            }
+            SaveManager.Instance.Save();
+            Game.NewLevel();
+            SaveManager.Instance.LoadCheckpoint();
+            Host.Run(0.5f);
+            tasks = DailyTaskManager.instance;
+            Assert.Equal("WorkOrder_OvertimeTissue", tasks.CurrentStep.descriptionKey);
+            Assert.Equal(30, tasks.Progress);
+            Assert.Equal(100, tasks.StepTarget);
         }
 
         // J21 branch: a shop that already holds a catalog of the same name gets only the others.
@@ -195,7 +182,8 @@ namespace Tests
             Game.NewLevel();
             var tasks = DailyTaskManager.instance;
             tasks.LoadSaveData(new DailyTaskSaveData { stepIndex = 3, stepProgress = 10, stepTarget = 100, stepKey = "WorkOrder_OvertimeShells" });
-            DepositMachine machine = Deposit(ResourceType.Bone, 40);
+            DepositMachine machine = BadgedMachine();
+            Game.DropBucket(ResourceType.Bone, 40, Belt);
             Assert.Equal(ResourceType.Bone, machine.Deposits.Last().resource);
             Assert.Equal("WorkOrder_OvertimeShells", tasks.CurrentStep.descriptionKey);
             Assert.Equal(10, tasks.Progress);
