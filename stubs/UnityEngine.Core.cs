@@ -343,16 +343,7 @@ namespace UnityEngine
             _stack.Push(routine);
         }
 
-        private bool Ready()
-        {
-            switch (_waitingOn)
-            {
-                case null: return true;
-                case WaitForSecondsRealtime r: return Time.realtimeSinceStartup >= r.until;
-                case CustomYieldInstruction y: return !y.keepWaiting;
-                default: return true;
-            }
-        }
+        private bool Ready() => !(_waitingOn is CustomYieldInstruction y) || !y.keepWaiting;
 
         /// <summary>Advances the routine until it yields something that is not ready yet.</summary>
         internal void Step()
