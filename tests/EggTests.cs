@@ -25,7 +25,7 @@ namespace Tests
         public EggTests()
         {
             // EGG SHELL writes [Shell] Palette; the old value is put back afterwards.
-            Set("ShellPalette", Entry<string>("ShellPalette").Value);
+            Set("ShellPalette", Game.Config<string>("ShellPalette").Value);
             Game.NewLevel();
             Game.Type("DOUBLESHIFT");
         }
@@ -36,11 +36,9 @@ namespace Tests
             _slot.Dispose();
         }
 
-        private static ConfigEntry<T> Entry<T>(string name) => Game.Config<T>(name);
-
         private void Set<T>(string name, T value)
         {
-            ConfigEntry<T> entry = Entry<T>(name);
+            ConfigEntry<T> entry = Game.Config<T>(name);
             T old = entry.Value;
             _restore.Insert(0, () => entry.Value = old);
             entry.Value = value;
@@ -81,7 +79,7 @@ namespace Tests
         {
             Assert.Contains("unknown palette. palettes: original, robin, redbird, phoenix, jade, alien, custom", Game.Type("EGG SHELL PURPLE"));
             Assert.Equal("MAT_EggShell", Combined.name);
-            Assert.NotEqual("purple", Entry<string>("ShellPalette").Value);
+            Assert.NotEqual("purple", Game.Config<string>("ShellPalette").Value);
         }
 
         [Fact]
