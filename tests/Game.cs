@@ -69,7 +69,8 @@ namespace Tests
             return console.Lines.Skip(before).ToList();
         }
 
-        public static bool Logged(string text) => Log.Any(l => l != null && l.Contains(text));
+        /// <summary>Whether a line logged since the level loaded (or from the given line on) holds the text.</summary>
+        public static bool Logged(string text, int from = 0) => Log.Skip(from).Any(l => l != null && l.Contains(text));
 
         /// <summary>EGG TOSS, unlocked first, with the reset run until it waits for the hatch; returns the new egg's seed.</summary>
         public static int Toss()
@@ -77,7 +78,7 @@ namespace Tests
             int from = Log.Count;
             Type("DOUBLESHIFT");
             Type("EGG TOSS");
-            for (int i = 0; i < 300 && !Log.Skip(from).Any(l => l != null && l.Contains("waiting for the hatch")); i++) Host.Run(0.1f);
+            for (int i = 0; i < 300 && !Logged("waiting for the hatch", from); i++) Host.Run(0.1f);
             string ready = Log.Skip(from).Last(l => l != null && l.StartsWith("[Egg] overtime egg ready at 24 m, seed "));
             return int.Parse(ready.Substring(39).TrimEnd('.'));
         }
