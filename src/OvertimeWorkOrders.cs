@@ -587,6 +587,11 @@ namespace CrackEggstendedPlay
             {
                 OvertimeWorkOrders.RecordBucket(bucket.ResourceData.resourceType, bucket.CurrentUnits);
             }
+            else
+            {
+                // Any other item records no units, so its deposit never counts the last bucket again.
+                OvertimeWorkOrders.RecordBucket(default(ResourceType), 0);
+            }
         }
     }
 
