@@ -395,6 +395,9 @@ namespace CrackEggstendedPlay
                 container.anchorMax = new Vector2(1f, 1f);
                 container.pivot = new Vector2(0.5f, 1f);
                 container.anchoredPosition = Vector2.zero;
+                // With stretched anchors the width offset adds to the viewport's width; zero makes
+                // the list exactly as wide as the viewport.
+                container.sizeDelta = new Vector2(0f, container.sizeDelta.y);
 
                 if (container.GetComponent<VerticalLayoutGroup>() == null)
                 {
