@@ -387,6 +387,13 @@ namespace CrackEggstendedPlay
                 $"[Overtime] field '{name}' not found on {target.GetType().Name}.");
         }
 
+        /// <summary>An aborted reset sends the wake, so the blackout shown at its start is lifted for everyone.</summary>
+        static void WakeAfterAbort()
+        {
+            if (NetworkServer.active) NetworkServer.SendToReady(new OvertimeWakeMessage { });
+            if (NetworkClient.active) EndUi.Wake();
+        }
+
         static IEnumerator ServerResetRoutine()
         {
             // Set before the first yield, and StartCoroutine runs up to that yield at once, so a
@@ -401,6 +408,7 @@ namespace CrackEggstendedPlay
             if (sm == null)
             {
                 EggstendedPlayPlugin.Log?.LogError("[Overtime] no SaveManager; reset aborted.");
+                WakeAfterAbort();
                 _resetting = false;
                 yield break;
             }
@@ -438,6 +446,7 @@ namespace CrackEggstendedPlay
             {
                 EggstendedPlayPlugin.Log?.LogError(
                     $"[Overtime] saving is blocked: {sm.SaveBlockedReason}; reset aborted.");
+                WakeAfterAbort();
                 _resetting = false;
                 yield break;
             }
@@ -452,6 +461,7 @@ namespace CrackEggstendedPlay
             {
                 EggstendedPlayPlugin.Log?.LogError(
                     $"[Overtime] couldn't read the ending save: {rr.error}; reset aborted.");
+                WakeAfterAbort();
                 _resetting = false;
                 yield break;
             }
@@ -461,12 +471,14 @@ namespace CrackEggstendedPlay
             {
                 EggstendedPlayPlugin.Log?.LogError(
                     $"[Overtime] ending save is unreadable: {e.Message}; reset aborted.");
+                WakeAfterAbort();
                 _resetting = false;
                 yield break;
             }
             if (data == null)
             {
                 EggstendedPlayPlugin.Log?.LogError("[Overtime] ending save decoded to nothing; reset aborted.");
+                WakeAfterAbort();
                 _resetting = false;
                 yield break;
             }
@@ -505,6 +517,7 @@ namespace CrackEggstendedPlay
             {
                 EggstendedPlayPlugin.Log?.LogError(
                     $"[Overtime] couldn't write the overtime save: {e.Message}; reset aborted.");
+                WakeAfterAbort();
                 _resetting = false;
                 yield break;
             }
