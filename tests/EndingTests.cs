@@ -215,7 +215,7 @@ namespace Tests
             Assert.False(GameEndController.IsGameOver);
         }
 
-        // A blocked save aborts the reset before anything is written, and frees the next toss.
+        // A blocked save aborts the reset before anything is written, lifts the blackout and frees the next toss.
         [Fact]
         public void ABlockedSaveAbortsTheReset()
         {
@@ -225,6 +225,9 @@ namespace Tests
             Assert.True(Game.Logged("[Overtime] saving is blocked: a player is in the vents; reset aborted."));
             Assert.False(File.Exists(_slot.World));
             Assert.Equal(6f, EggHalfHeight);
+            // The abort sends the wake, so the blackout comes off.
+            Host.Run(1.5f);
+            Assert.Null(GameObject.Find("EggstendedBlackout"));
             SaveManager.Instance.SaveBlockedReason = null;
             Assert.Contains("Egg tossed: resetting the world and rebuilding the egg.", Game.Type("EGG TOSS"));
             Host.Run(8f);

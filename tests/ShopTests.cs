@@ -52,6 +52,7 @@ namespace Tests
             var list = Get<RectTransform>(app, "catalogListContainer");
             ScrollRect scroll = list.parent.GetComponent<ScrollRect>();
             Assert.Same(list, scroll.content);
+            Assert.Equal(0f, list.sizeDelta.x);
             Assert.Equal(10, list.childCount);
             Assert.False(list.GetChild(6).GetComponent<Button>().interactable);
         }
@@ -105,6 +106,11 @@ namespace Tests
             Assert.Contains("WorkOrder_OvertimeShells", tasks.Completed);
             Assert.Equal("WorkOrder_OvertimeTissue", tasks.CurrentStep.descriptionKey);
             Game.DropBucket(ResourceType.Meat, 30, Belt);
+            Assert.Equal(30, tasks.Progress);
+            // A paying item that is no bucket brings no units; the last bucket is not counted again.
+            var machine = Object.FindAnyObjectByType<DepositMachine>();
+            machine.CalculatePayout(Object.FindAnyObjectByType<TerrainSpike>());
+            machine.AwardDeposit(50, 0, "Player", ResourceType.Meat, true, 1f);
             Assert.Equal(30, tasks.Progress);
 
             SaveManager.Instance.Save();
