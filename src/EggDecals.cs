@@ -148,6 +148,9 @@ internal static class EggDecals {
             Shader.SetGlobalTexture(TextureId, egg.Worn);
             Shader.SetGlobalFloat(AmountId, 1f);
             LastApplied = egg.Worn.name;
+            // The active texture and the glow follow what the global slot now holds.
+            ActiveTexture = egg.Worn;
+            AlienDecalGlow.RefreshTexture(egg.Worn);
             EggstendedPlayPlugin.Log?.LogInfo($"[Decal] restored the game's original skin '{egg.Worn.name}'.");
             return $"Decal restored to the game's original skin '{egg.Worn.name}'.";
         }

@@ -255,6 +255,9 @@ namespace CrackEggstendedPlay
             prop.transform.SetParent(parent, true);
             prop.transform.SetPositionAndRotation(position, rotation);
             prop.transform.localScale = Vector3.one;
+            // Under a scaled desk the prop would take on the desk's scale; the inverse keeps it at its own size.
+            Vector3 inherited = prop.transform.lossyScale;
+            prop.transform.localScale = new Vector3(1f / inherited.x, 1f / inherited.y, 1f / inherited.z);
 
             // Prefer the game's own reader visual, with its network and
             // interaction components stripped.
@@ -431,9 +434,11 @@ namespace CrackEggstendedPlay
                 return default;
             }
 
+            // A turned root turns the size too, which can flip its signs; a size is never negative.
+            Vector3 size = root.transform.InverseTransformVector(world.size);
             return new Bounds(root.transform.InverseTransformPoint(world.center), Vector3.zero)
             {
-                size = root.transform.InverseTransformVector(world.size),
+                size = new Vector3(Mathf.Abs(size.x), Mathf.Abs(size.y), Mathf.Abs(size.z)),
             };
         }
 
