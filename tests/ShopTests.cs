@@ -99,7 +99,7 @@ namespace Tests
             Assert.Equal(100, tasks.StepTarget);
 
             // The game's own Deliver report is skipped, so the bucket counts once.
-            BadgedMachine();
+            DepositMachine machine = BadgedMachine();
             Game.DropBucket(ResourceType.Shell, 60, Belt);
             Assert.Equal(60, tasks.Progress);
             Game.DropBucket(ResourceType.Shell, 60, Belt);
@@ -108,7 +108,6 @@ namespace Tests
             Game.DropBucket(ResourceType.Meat, 30, Belt);
             Assert.Equal(30, tasks.Progress);
             // A paying item that is no bucket brings no units; the last bucket is not counted again.
-            var machine = Object.FindAnyObjectByType<DepositMachine>();
             machine.CalculatePayout(Object.FindAnyObjectByType<TerrainSpike>());
             machine.AwardDeposit(50, 0, "Player", ResourceType.Meat, true, 1f);
             Assert.Equal(30, tasks.Progress);
