@@ -74,7 +74,7 @@ namespace CrackEggstendedPlay
             {
                 // The hold must be continuous. Any frame without the button resets it to zero.
                 _held += Time.unscaledDeltaTime;
-                if (_held >= 1.2f) Skip();
+                if (_held >= EggstendedPlayPlugin.CreditsSkipHoldSeconds) Skip();
             }
             else
             {

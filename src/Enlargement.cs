@@ -344,7 +344,7 @@ namespace CrackEggstendedPlay
                     if (relField != null)
                     {
                         float rel = (float)relField.GetValue(claw);
-                        float extraRelease = 1f;
+                        float extraRelease = EggstendedPlayPlugin.ReleaseHeightExtra;
                         relField.SetValue(claw, rel + extraRelease);
                         _releaseHeightApplied = true;
                         EggstendedPlayPlugin.Log?.LogInfo("[Egg] claw release height " +
@@ -379,8 +379,8 @@ namespace CrackEggstendedPlay
                 return;
             }
 
-            float radiusScale = 0.92f;
-            float heightScale = 1f;
+            float radiusScale = EggstendedPlayPlugin.StandRadiusScale;
+            float heightScale = EggstendedPlayPlugin.StandHeightScale;
 
             Transform parent = stand.transform.parent;
             Transform visual = parent != null ? parent.Find("SM_EggStand") : null;

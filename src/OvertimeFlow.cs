@@ -40,7 +40,7 @@ namespace CrackEggstendedPlay
                 return;
             // 24 m is the same height the reset builds, used when no applied height is recorded
             // yet.
-            float height = EggEnlargement.AppliedHeight > 0 ? EggEnlargement.AppliedHeight : 24f;
+            float height = EggEnlargement.AppliedHeight > 0 ? EggEnlargement.AppliedHeight : EggstendedPlayPlugin.EggHeight;
             conn.Send(new OvertimeEggResizeMessage { totalHeight = height, eggSeed = EggEnlargement.EggSeed });
             EggstendedPlayPlugin.Log?.LogInfo($"[Egg] sent overtime resize catch-up to connection {conn.connectionId}.");
         }
@@ -125,7 +125,7 @@ namespace CrackEggstendedPlay
         static IEnumerator FallbackTimer()
         {
             // Ten minutes of real time; zero or less would disable the fallback.
-            float fallback = 600f;
+            float fallback = EggstendedPlayPlugin.CreditsFallbackSeconds;
             if (fallback <= 0f) yield break;
             // Real time keeps counting even when the game's time scale is paused.
             float started = Time.realtimeSinceStartup;
@@ -546,7 +546,7 @@ namespace CrackEggstendedPlay
                     "[Overtime] checkpoint load did not finish; overtime remains armed but clients may desync.");
             }
 
-            float newHeight = 24f;
+            float newHeight = EggstendedPlayPlugin.EggHeight;
             // The upper bound is exclusive for ints, so int.MaxValue itself is never drawn.
             int newSeed = UnityEngine.Random.Range(int.MinValue, int.MaxValue);
             EggEnlargement.SetSeed(newSeed);
