@@ -24,7 +24,7 @@ namespace CrackEggstendedPlay
     {
         // State of the mod's overtime egg for the current scene. Cleared by
         // ResetForScene.
-        internal static float AppliedHeight;   // 0 = national size
+        internal static float AppliedHeight;   // 0 = natural size
         internal static int AppliedSeed;       // seed the applied terrain was built with
         internal static float TargetRootY;               // enforced egg-root Y after an overtime resize
         internal static bool HasTargetRoot;
@@ -105,11 +105,11 @@ namespace CrackEggstendedPlay
             SetSeed(seed);
             // The marker stores the total height, but the mesh field holds half of it. For
             // example, 24 m total gives 12.
-            float radius = height * 0.5f;
+            float halfHeight = height * 0.5f;
             float current = (float)heightField.GetValue(meshGen);
-            if (Mathf.Abs(radius - current) > 0.01f)
+            if (Mathf.Abs(halfHeight - current) > 0.01f)
             {
-                heightField.SetValue(meshGen, radius);
+                heightField.SetValue(meshGen, halfHeight);
                 Transform root = (meshGen.transform.parent != null)
                     ? meshGen.transform.parent : meshGen.transform;
                 if (!_baseCaptured)
@@ -118,16 +118,16 @@ namespace CrackEggstendedPlay
                     _baseRootY = root.position.y;
                     _baseHalf = current;
                 }
-                root.position += Vector3.up * (radius - current);
-                // Same target rule as in ResizeAndRebuild (base root Y plus radius minus base
+                root.position += Vector3.up * (halfHeight - current);
+                // Same target rule as in ResizeAndRebuild (base root Y plus half-height minus base
                 // half-height), so a later rebuild lands on the same Y.
-                TargetRootY = _baseRootY + (radius - _baseHalf);
+                TargetRootY = _baseRootY + (halfHeight - _baseHalf);
                 HasTargetRoot = true;
 
                 Vector3Int originalChunks = (Vector3Int)chunksField.GetValue(terrain);
-                // Mathf.Max keeps the row count from falling when the saved radius is smaller than
+                // Mathf.Max keeps the row count from falling when the saved half-height is smaller than
                 // the scene's; the grid only grows, as in ResizeAndRebuild.
-                int chunksY = Mathf.Max(originalChunks.y, Mathf.CeilToInt(originalChunks.y * radius / current));
+                int chunksY = Mathf.Max(originalChunks.y, Mathf.CeilToInt(originalChunks.y * halfHeight / current));
                 chunksField.SetValue(terrain, new Vector3Int(originalChunks.x, chunksY, originalChunks.z));
             }
 
@@ -245,7 +245,7 @@ namespace CrackEggstendedPlay
                 yield break;
             }
 
-            float radius = totalHeight * 0.5f;
+            float halfHeight = totalHeight * 0.5f;
 
             EggMeshGenerator meshGen = UnityEngine.Object.FindAnyObjectByType<EggMeshGenerator>();
             EggTerrain terrain = UnityEngine.Object.FindAnyObjectByType<EggTerrain>();
@@ -265,7 +265,7 @@ namespace CrackEggstendedPlay
             float current = (float)heightField.GetValue(meshGen);
 
             // The 0.01 m tolerance keeps float noise from triggering a rebuild.
-            bool taller = radius > current + 0.01f;
+            bool taller = halfHeight > current + 0.01f;
             // The egg never shrinks. A request no taller than the current size, without
             // forceRebuild, is just recorded as applied.
             if (!taller && !forceRebuild)
@@ -279,7 +279,7 @@ namespace CrackEggstendedPlay
             // ---- Mesh ------------------------------------------------------
             if (taller)
             {
-                heightField.SetValue(meshGen, radius);
+                heightField.SetValue(meshGen, halfHeight);
 
                 // Move the root; if there is no parent the egg IS the root.
                 Transform root = (meshGen.transform.parent != null)
@@ -291,12 +291,12 @@ namespace CrackEggstendedPlay
                     _baseHalf = current;
                 }
                 Vector3 before = root.position;
-                root.position = before + Vector3.up * (radius - current);
+                root.position = before + Vector3.up * (halfHeight - current);
                 // The target is measured from the root Y and half-height captured at the first
                 // lift, not from the current position, so repeated resizes don't stack. Example:
-                // base root Y 2 and base half 6, grown to radius 12, gives 2 + (12 - 6) = 8
+                // base root Y 2 and base half 6, grown to half-height 12, gives 2 + (12 - 6) = 8
                 // whatever the root was before.
-                TargetRootY = _baseRootY + (radius - _baseHalf);
+                TargetRootY = _baseRootY + (halfHeight - _baseHalf);
                 HasTargetRoot = true;
                 EggstendedPlayPlugin.Log?.LogInfo("[Egg] growing to " + totalHeight.ToString("0.###") +
                          " m tall, radius " + meshGen.Radius.ToString("0.###") + " m, " +
@@ -310,11 +310,11 @@ namespace CrackEggstendedPlay
             if (chunksField != null)
             {
                 Vector3Int originalChunks = (Vector3Int)chunksField.GetValue(terrain);
-                // Chunk rows scale with the radius and round up, but never drop below the original
-                // count. Example: 10 rows with the radius growing from 6 to 12 gives ceil(10 * 12
+                // Chunk rows scale with the half-height and round up, but never drop below the original
+                // count. Example: 10 rows with the half-height growing from 6 to 12 gives ceil(10 * 12
                 // / 6) = 20.
                 int chunksY = taller
-                    ? Mathf.Max(originalChunks.y, Mathf.CeilToInt(originalChunks.y * radius / current))
+                    ? Mathf.Max(originalChunks.y, Mathf.CeilToInt(originalChunks.y * halfHeight / current))
                     : originalChunks.y;
                 openingChunks = new Vector3Int(originalChunks.x, chunksY, originalChunks.z);
             }
@@ -340,16 +340,16 @@ namespace CrackEggstendedPlay
                 // the scene would add another metre.
                 if (!_releaseHeightApplied)
                 {
-                    FieldInfo relField = AccessTools.Field(typeof(EggClawIntro), "_releaseHeight");
-                    if (relField != null)
+                    FieldInfo releaseField = AccessTools.Field(typeof(EggClawIntro), "_releaseHeight");
+                    if (releaseField != null)
                     {
-                        float rel = (float)relField.GetValue(claw);
+                        float releaseHeight = (float)releaseField.GetValue(claw);
                         float extraRelease = EggstendedPlayPlugin.ReleaseHeightExtra;
-                        relField.SetValue(claw, rel + extraRelease);
+                        releaseField.SetValue(claw, releaseHeight + extraRelease);
                         _releaseHeightApplied = true;
                         EggstendedPlayPlugin.Log?.LogInfo("[Egg] claw release height " +
-                            rel.ToString("0.###") + " -> " +
-                            (rel + extraRelease).ToString("0.###") + " m.");
+                            releaseHeight.ToString("0.###") + " -> " +
+                            (releaseHeight + extraRelease).ToString("0.###") + " m.");
                     }
                 }
             }
@@ -398,11 +398,11 @@ namespace CrackEggstendedPlay
 
             if (visual != null)
             {
-                Vector3 s = visual.localScale;
+                Vector3 scale = visual.localScale;
                 // The height scale is 1, so only X and Z shrink, by 8 percent.
-                Vector3 authoredScale = new Vector3(s.x * radiusScale, s.y * heightScale, s.z * radiusScale);
-                visual.localScale = authoredScale;
-                EggstendedPlayPlugin.Log?.LogInfo("[Egg] pedestal visual SM_EggStand scale " + s + " -> " + authoredScale +
+                Vector3 newScale = new Vector3(scale.x * radiusScale, scale.y * heightScale, scale.z * radiusScale);
+                visual.localScale = newScale;
+                EggstendedPlayPlugin.Log?.LogInfo("[Egg] pedestal visual SM_EggStand scale " + scale + " -> " + newScale +
                          " (radius " + radiusScale.ToString("0.###") + ", height " + heightScale.ToString("0.###") + ").");
             }
             else
@@ -439,7 +439,7 @@ namespace CrackEggstendedPlay
         // Move pedestal UV decals inward with the stand radius. Only markers on
         // the rim (between 0.55 and 1.15 of the old radius, within 3.5 m
         // vertically) are moved.
-        private static void AdjustStandUvMarkers(EggStand stand, float oldRadius, float radius)
+        private static void AdjustStandUvMarkers(EggStand stand, float oldRadius, float radiusScale)
         {
             Vector3 basePosition = stand.transform.position;
             // The rim band: with an old stand radius of 5, only markers 2.75 m to 5.75 m out
@@ -463,11 +463,11 @@ namespace CrackEggstendedPlay
                 float horizontal = rel.magnitude;
                 if (horizontal < minR || horizontal > maxR) continue;
 
-                // Here "radius" receives the radius scale, so a marker's horizontal offset from
-                // the stand is multiplied by it while its Y is kept. Example: with scale 0.92, a
+                // A marker's horizontal offset from the stand is multiplied by the radius scale
+                // while its Y is kept. Example: with scale 0.92, a
                 // marker 5 m out moves to 4.6 m.
-                t.position = new Vector3(basePosition.x + rel.x * radius, pos.y,
-                                         basePosition.z + rel.z * radius);
+                t.position = new Vector3(basePosition.x + rel.x * radiusScale, pos.y,
+                                         basePosition.z + rel.z * radiusScale);
                 moved++;
                 if (names.Length > 0) names.Append(", ");
                 names.Append(nm);
