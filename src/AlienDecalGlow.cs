@@ -37,9 +37,9 @@ namespace CrackEggstendedPlay
         /// </summary>
         internal static void ApplyForPalette(string palette, EggShellManager shell)
         {
-            bool wantsGlow = string.Equals(palette, "alien", StringComparison.OrdinalIgnoreCase);
+            bool wantsAlien = string.Equals(palette, "alien", StringComparison.OrdinalIgnoreCase);
             bool wantsPhoenix = string.Equals(palette, "phoenix", StringComparison.OrdinalIgnoreCase);
-            if (!wantsGlow && !wantsPhoenix)
+            if (!wantsAlien && !wantsPhoenix)
             {
                 Clear();
                 return;

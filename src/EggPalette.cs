@@ -403,8 +403,8 @@ namespace CrackEggstendedPlay
             // triggers this sweep of every MeshRenderer in the scene.
             if (refreshed == 0)
             {
-                var scene = UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None);
-                foreach (var mr in scene)
+                var sceneRenderers = UnityEngine.Object.FindObjectsByType<MeshRenderer>(FindObjectsSortMode.None);
+                foreach (var mr in sceneRenderers)
                 {
                     Material shared = mr != null ? mr.sharedMaterial : null;
                     if (shared == null) continue;

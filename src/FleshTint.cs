@@ -58,7 +58,7 @@ namespace CrackEggstendedPlay
 
             // Cached for the process, including when it is empty.
             var blightMaterials = ResolveBlightMaterials();
-            int materialCount = 0;
+            int tissueCount = 0;
             int blightCount = 0;
 
             // The terrain's own renderers. Each distinct material is visited exactly once.
@@ -79,7 +79,7 @@ namespace CrackEggstendedPlay
                         // The counts cover only materials found on renderers, not those the
                         // registry adds.
                         if (isBlight) blightCount++;
-                        else materialCount++;
+                        else tissueCount++;
                     }
 
                 // The terrain's type registry adds the materials of its recipes.
@@ -91,7 +91,7 @@ namespace CrackEggstendedPlay
 
             EggstendedPlayPlugin.Log?.LogInfo(
                 $"[Flesh] palette {palette}: tissue {tissueHex} (encoded {tissue:0}), " +
-                $"blight {blightHex} (encoded {blight:0}); {materialCount} tissue, {blightCount} blight materials.");
+                $"blight {blightHex} (encoded {blight:0}); {tissueCount} tissue, {blightCount} blight materials.");
         }
 
         /// <summary>
