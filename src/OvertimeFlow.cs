@@ -421,9 +421,9 @@ namespace CrackEggstendedPlay
                 yield return null;
 
             // Let any running cinematic finish; stop it if it does not.
-            float cGuard = Time.realtimeSinceStartup + 45f;
+            float cinematicGuard = Time.realtimeSinceStartup + 45f;
             // Waits at most 45 s, then stops any cinematic still playing.
-            while (CinematicSequence.AnyPlaying && Time.realtimeSinceStartup < cGuard)
+            while (CinematicSequence.AnyPlaying && Time.realtimeSinceStartup < cinematicGuard)
                 yield return null;
             if (CinematicSequence.AnyPlaying)
             {
@@ -434,12 +434,12 @@ namespace CrackEggstendedPlay
 
             // Drop the rack tools, detach the mining rigs and eject support spikes while the world still
             // exists; give anything that moved a moment to settle.
-            int droppedKeys = RackTools.ServerDropAllRackTools();
-            int dropped = StoryMiningRig.ServerDetachAllRigs();
+            int droppedTools = RackTools.ServerDropAllRackTools();
+            int detachedRigs = StoryMiningRig.ServerDetachAllRigs();
             int ejectedSupports = EjectSupportSpikes();
             // The 3 s settle happens only when something was actually dropped, detached or
             // ejected.
-            if (droppedKeys > 0 || dropped > 0 || ejectedSupports > 0)
+            if (droppedTools > 0 || detachedRigs > 0 || ejectedSupports > 0)
                 yield return new WaitForSecondsRealtime(3f);
 
             if (sm.SaveBlockedReason != null)
@@ -456,17 +456,17 @@ namespace CrackEggstendedPlay
             yield return null;
 
             string path = SaveSlots.WorldPath(SaveSlots.SelectedSlot);
-            SaveFile.ReadResult rr = SaveFile.Read(path, SaveFile.LocalHostId);
-            if (!rr.ok)
+            SaveFile.ReadResult endingRead = SaveFile.Read(path, SaveFile.LocalHostId);
+            if (!endingRead.ok)
             {
                 EggstendedPlayPlugin.Log?.LogError(
-                    $"[Overtime] couldn't read the ending save: {rr.error}; reset aborted.");
+                    $"[Overtime] couldn't read the ending save: {endingRead.error}; reset aborted.");
                 WakeAfterAbort();
                 _resetting = false;
                 yield break;
             }
             WorldSaveData data;
-            try { data = JsonUtility.FromJson<WorldSaveData>(rr.json); }
+            try { data = JsonUtility.FromJson<WorldSaveData>(endingRead.json); }
             catch (Exception e)
             {
                 EggstendedPlayPlugin.Log?.LogError(
@@ -490,19 +490,19 @@ namespace CrackEggstendedPlay
             data.removedDepositIndices = null;
 
             string basePath = SaveSlots.BaselinePath(SaveSlots.SelectedSlot);
-            SaveFile.ReadResult br = SaveFile.Read(basePath, SaveFile.LocalHostId);
+            SaveFile.ReadResult baselineRead = SaveFile.Read(basePath, SaveFile.LocalHostId);
             // With no readable baseline, vehicles and pushable scaffolds keep their ending
             // positions.
-            if (br.ok)
+            if (baselineRead.ok)
             {
                 // Vehicle and pushable scaffold positions out of the baseline; everything else stays the ending's.
                 try
                 {
-                    WorldSaveData bl = JsonUtility.FromJson<WorldSaveData>(br.json);
-                    if (bl != null)
+                    WorldSaveData baseline = JsonUtility.FromJson<WorldSaveData>(baselineRead.json);
+                    if (baseline != null)
                     {
-                        data.vehicles = bl.vehicles;
-                        data.pushableScaffolds = bl.pushableScaffolds;
+                        data.vehicles = baseline.vehicles;
+                        data.pushableScaffolds = baseline.pushableScaffolds;
                     }
                 }
                 catch (Exception e)
@@ -535,8 +535,8 @@ namespace CrackEggstendedPlay
             yield return null;
 
             // Keep the marker suppressed until the load has finished its work.
-            float lGuard = Time.realtimeSinceStartup + 300f;
-            while (sm.IsLoading && Time.realtimeSinceStartup < lGuard)
+            float loadGuard = Time.realtimeSinceStartup + 300f;
+            while (sm.IsLoading && Time.realtimeSinceStartup < loadGuard)
                 yield return null;
             SuppressMarker = false;
             // A timed-out load is logged and the rebuild still goes ahead.
