@@ -19,7 +19,7 @@ internal static class EggDeliveryLock {
     internal static bool Active { get; private set; }
 
     internal static void Begin(string reason) {
-        bool was = Active;
+        bool wasActive = Active;
         Active = true;
         // A repeated Begin restarts the 120 s window, because earlier timeouts are now stale.
         int generation = ++_generation;
@@ -28,7 +28,7 @@ internal static class EggDeliveryLock {
         if (EggstendedPlayPlugin.Instance != null) {
             EggstendedPlayPlugin.Instance.StartCoroutine(ClearAfter(generation, MaxSeconds));
         }
-        if (!was) {
+        if (!wasActive) {
             EggstendedPlayPlugin.Log?.LogInfo($"[Egg] delivery interlock engaged ({reason}); world events held.");
         }
     }

@@ -179,43 +179,43 @@ namespace CrackEggstendedPlay
             float inset = 0f;
             float depth = 0.08f;
             float lift = 0.03f;
-            Vector3 localPosition;
-            Quaternion localRotation;
+            Vector3 position;
+            Quaternion rotation;
             Transform anchor = station.transform;
             // Placement order: the station's own reader, a reader copied from another station, the
             // desk heuristic, then 0.95 above the station origin. All of these are world-space
             // values, because the prop is parented with its world pose kept.
             if (existing != null)
             {
-                localPosition = existing.transform.position;
-                localRotation = existing.transform.rotation;
+                position = existing.transform.position;
+                rotation = existing.transform.rotation;
             }
             else if (TryReferenceSpot(station, visualSource, out Vector3 referencePosition, out Quaternion referenceRotation))
             {
-                localPosition = referencePosition;
-                localRotation = referenceRotation;
+                position = referencePosition;
+                rotation = referenceRotation;
             }
             else if (TryDeskSpot(station, out Vector3 deskPosition, out Quaternion deskRotation, out var deskBasis))
             {
-                localPosition = deskPosition;
-                localRotation = deskRotation;
+                position = deskPosition;
+                rotation = deskRotation;
                 // Only the desk case parents the prop under the desk renderer instead of the
                 // station.
                 anchor = deskBasis;
             }
             else
             {
-                localPosition = station.transform.position + Vector3.up * 0.95f;
-                localRotation = station.transform.rotation;
+                position = station.transform.position + Vector3.up * 0.95f;
+                rotation = station.transform.rotation;
             }
             // Offsets along the spot's own axes plus world up. With depth 0.08, lift 0.03 and
             // inset 0, the prop sits 8 cm forward and 3 cm up, with no sideways shift.
-            localPosition += localRotation * Vector3.right * inset + localRotation * Vector3.forward * depth + Vector3.up * lift;
+            position += rotation * Vector3.right * inset + rotation * Vector3.forward * depth + Vector3.up * lift;
 
             GameObject reader;
             try
             {
-                reader = BuildReaderProp(anchor, localPosition, localRotation, visualSource);
+                reader = BuildReaderProp(anchor, position, rotation, visualSource);
             }
             catch (Exception ex)
             {
@@ -232,10 +232,10 @@ namespace CrackEggstendedPlay
             if (_spawnLogs++ < 3)
             {
                 EggstendedPlayPlugin.Log?.LogInfo(
-                    $"[Bypass] card reader spawned at {localPosition} (rot {localRotation.eulerAngles}, " +
+                    $"[Bypass] card reader spawned at {position} (rot {rotation.eulerAngles}, " +
                     $"visual={(visualSource != null ? visualSource.name : "primitives")}); " +
                     $"bounds={(mesh != null ? mesh.bounds.ToString() : "none")}, " +
-                    $"camera={(camera != null ? Vector3.Distance(camera.transform.position, localPosition).ToString("0.0") : "?")}m, " +
+                    $"camera={(camera != null ? Vector3.Distance(camera.transform.position, position).ToString("0.0") : "?")}m, " +
                     $"parent={(reader.transform.parent != null ? reader.transform.parent.name : "none")}, " +
                     $"active={reader.activeInHierarchy}.");
             }
