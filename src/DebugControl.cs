@@ -86,8 +86,8 @@ namespace CrackEggstendedPlay
                     }
                     // The config value is written before reapplying, so the choice persists.
                     EggstendedPlayPlugin.ShellPalette.Value = choice;
-                    string spOut;
-                    Print(app, EggPalette.ForceReapply(out spOut) ? spOut : spOut);
+                    string paletteMessage;
+                    Print(app, EggPalette.ForceReapply(out paletteMessage) ? paletteMessage : paletteMessage);
                     break;
                 case "DECAL":
                     if (!ServerCheck(app)) break;
@@ -95,18 +95,18 @@ namespace CrackEggstendedPlay
                     {
                         Print(app, EggDecals.ApplyOriginal());
                     }
-                    else if (parts.Length > 2 && int.TryParse(parts[2], out int method))
+                    else if (parts.Length > 2 && int.TryParse(parts[2], out int sheet))
                     {
                         // The user types 1 to 4, and Force takes a zero-based index.
-                        EggDecals.Force(method - 1);
+                        EggDecals.Force(sheet - 1);
                         Print(app, "decal forced: " + EggDecals.LastApplied);
                     }
                     else Print(app, "usage: EGG DECAL 1-4 | EGG DECAL ORIGINAL");
                     break;
                 case "TOSS":
                     if (!ServerCheck(app)) break;
-                    string outTos;
-                    Print(app, OvertimeFlow.ServerTossEgg(out outTos) ? outTos : outTos);
+                    string tossMessage;
+                    Print(app, OvertimeFlow.ServerTossEgg(out tossMessage) ? tossMessage : tossMessage);
                     break;
                 case "UNLOCK":
                     if (!ServerCheck(app)) break;

@@ -210,7 +210,7 @@ namespace CrackEggstendedPlay
 
         private static void DrawDigit(Color32[] pixels, RectInt rect, int digit, Color ink)
         {
-            string g = Glyphs[Mathf.Clamp(digit, 1, 4) - 1];
+            string glyph = Glyphs[Mathf.Clamp(digit, 1, 4) - 1];
             const int gw = 5, gh = 7;
             // Each glyph cell is a square block the size of the smaller of width/5 and height/7,
             // at least 1 px. The glyph is centred. For 716x358 the block is 51 px, giving 255x357.
@@ -225,7 +225,7 @@ namespace CrackEggstendedPlay
                 {
                     // Row 0 reads the string's last five characters, so the first five land at the
                     // highest y.
-                    if (g[(gh - 1 - row) * gw + col] != '1') continue;
+                    if (glyph[(gh - 1 - row) * gw + col] != '1') continue;
                     for (int yy = 0; yy < px; yy++)
                     {
                         int py = oy + row * px + yy;

@@ -696,10 +696,10 @@ namespace CrackEggstendedPlay
                 {
                     continue;
                 }
-                Bounds b = renderer.bounds;
+                Bounds bounds = renderer.bounds;
                 EggstendedPlayPlugin.Log?.LogInfo(
-                    $"[Bypass] station renderer {renderer.name} y=[{b.min.y:0.00},{b.max.y:0.00}] " +
-                    $"center={b.center} size={b.size}");
+                    $"[Bypass] station renderer {renderer.name} y=[{bounds.min.y:0.00},{bounds.max.y:0.00}] " +
+                    $"center={bounds.center} size={bounds.size}");
                 listed++;
             }
         }

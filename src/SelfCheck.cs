@@ -302,12 +302,12 @@ internal static class SelfCheck
         // typed value leaves the frame rate unchanged.
         if (FieldValue(ui, "timelapse") is TimelapseCreditsPlayer timelapse)
         {
-            var fps = AccessTools.Field(typeof(TimelapseCreditsPlayer), "_framesPerSecond");
-            if (fps != null)
+            var fpsField = AccessTools.Field(typeof(TimelapseCreditsPlayer), "_framesPerSecond");
+            if (fpsField != null)
             {
                 // This must stay 60f for the same reason. If the field is absent the change is
                 // skipped without the warning that Set gives.
-                fps.SetValue(timelapse, 60f);
+                fpsField.SetValue(timelapse, 60f);
             }
         }
         EggstendedPlayPlugin.Log?.LogInfo("[SelfCheck] fast credits applied (debug).");
