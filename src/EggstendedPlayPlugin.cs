@@ -72,7 +72,7 @@ namespace CrackEggstendedPlay
         // Story-pool Overtime reward shop + work orders (OvertimeFlow).
         internal static ConfigEntry<bool> ShopEnabled;
 
-        // Deposit-machine bucket pickup extension (OvertimeDeposit): reach + badge grace.
+        // Deposit-machine bucket pickup extension (DepositBeltReach): reach + badge grace.
         internal static ConfigEntry<bool> BeltPickupEnabled;
         internal static ConfigEntry<float> BeltReachExtra;
         internal static ConfigEntry<float> BadgeGraceSeconds;
@@ -248,10 +248,10 @@ namespace CrackEggstendedPlay
             config.Remove(definition);
             try
             {
-                var bindings = typeof(ConfigFile).GetProperty(
+                var orphanedEntries = typeof(ConfigFile).GetProperty(
                     "OrphanedEntries",
                     System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-                (bindings?.GetValue(config) as System.Collections.IDictionary)?.Remove(definition);
+                (orphanedEntries?.GetValue(config) as System.Collections.IDictionary)?.Remove(definition);
             }
             catch (Exception ex)
             {

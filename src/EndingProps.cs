@@ -207,8 +207,8 @@ namespace CrackEggstendedPlay
 
             Set(box, "_shown", false);
 
-            var mimic = Get<GameObject>(box, "_boxedChicken");
-            if (mimic != null) mimic.SetActive(false);
+            var boxedChicken = Get<GameObject>(box, "_boxedChicken");
+            if (boxedChicken != null) boxedChicken.SetActive(false);
 
             var lid = Get<Animator>(box, "_lidAnimator");
             if (lid != null)

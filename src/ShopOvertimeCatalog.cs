@@ -122,15 +122,15 @@ namespace CrackEggstendedPlay
             if (kept.Count == 0)
                 return null;
 
-            var c = ScriptableObject.CreateInstance<ShopCatalog>();
-            c.name = "ShopCatalog_" + name;
-            c.catalogName = key;
+            var catalog = ScriptableObject.CreateInstance<ShopCatalog>();
+            catalog.name = "ShopCatalog_" + name;
+            catalog.catalogName = key;
             // Catalogs start locked, and only ForceUnlock flips this flag.
-            c.unlockedFromStart = false;          // the activation gate
-            c.minDailySales = 1;
-            c.maxDailySales = 1;
-            c.items = kept.ToArray();
-            return c;
+            catalog.unlockedFromStart = false;          // the activation gate
+            catalog.minDailySales = 1;
+            catalog.maxDailySales = 1;
+            catalog.items = kept.ToArray();
+            return catalog;
         }
 
         private static ShopItemData TierItem(ToolTierList tiers, string tierKey,
