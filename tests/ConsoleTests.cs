@@ -17,7 +17,7 @@ namespace Tests
             Game.NewLevel();
         }
 
-        // J2: the level loads and frames run; the plug-in logs the egg and listens for its messages.
+        // The level loads and frames run; the plug-in logs the egg and listens for its messages.
         [Fact]
         public void SceneLoadLogsTheEggAndRegistersTheClientHandlers()
         {
@@ -28,7 +28,7 @@ namespace Tests
             Assert.True(GameObject.Find("EggstendedBlackout").activeSelf);
         }
 
-        // J3: EGG goes to the game until DOUBLESHIFT; then the EGG commands answer.
+        // EGG goes to the game until DOUBLESHIFT; then the EGG commands answer.
         [Fact]
         public void DoubleshiftUnlocksTheEggCommands()
         {
@@ -44,7 +44,7 @@ namespace Tests
             Assert.Contains("Unknown EGG command: FOO", Game.Type("EGG FOO"));
         }
 
-        // J3: a client that is not the host may look but not change anything.
+        // A client that is not the host may look but not change anything.
         [Fact]
         public void StateChangingCommandsNeedTheHost()
         {
@@ -55,7 +55,7 @@ namespace Tests
             Assert.Contains(Game.Type("EGG STATUS"), l => l.StartsWith("agitation:"));
         }
 
-        // J6: agitation rises by a share of the maximum, 20 % by default, capped at the maximum.
+        // Agitation rises by a share of the maximum, 20 % by default, capped at the maximum.
         [Fact]
         public void AgitateRaisesAgitationByAShareOfTheMaximum()
         {

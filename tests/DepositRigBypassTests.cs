@@ -22,7 +22,7 @@ namespace Tests
         private static PlayerItemHolder Holder => Player.Local.GetComponent<PlayerItemHolder>();
         private static CreatureWarningDirector Director => CreatureWarningDirector.instance;
 
-        // J23: the machine's OnEnable grows its trigger; a bucket beside the game's own box is taken.
+        // The machine's OnEnable grows its trigger; a bucket beside the game's own box is taken.
         [Fact]
         public void BeltReachGrowsTheTriggerAndTakesABucketBesideIt()
         {
@@ -51,7 +51,7 @@ namespace Tests
             Assert.Empty(Machine.Deposits);
         }
 
-        // J24: deposits go on for BadgeGraceSeconds (30) after the badge comes out, then stop.
+        // Deposits go on for BadgeGraceSeconds (30) after the badge comes out, then stop.
         [Fact]
         public void BadgeGraceKeepsTheBeltOpenThenCloses()
         {
@@ -92,7 +92,7 @@ namespace Tests
             return rig;
         }
 
-        // J25: a bought rig, planted and working, wears over RepairSeconds (30 here), breaks down,
+        // A bought rig, planted and working, wears over RepairSeconds (30 here), breaks down,
         // and four wrench hits bring it back.
         [Fact]
         public void RigWearsOutBreaksDownAndIsWrenchedBack()
@@ -160,7 +160,7 @@ namespace Tests
         private static void StandAtStation() =>
             Player.Local.transform.position = UnityEngine.Object.FindAnyObjectByType<ComputerStation>().transform.position + Vector3.back;
 
-        // J26: the reader on the calming desk sells the solve, dearer each time.
+        // The reader on the calming desk sells the solve, dearer each time.
         [Fact]
         public void BypassReaderOnTheDeskSellsTheSolve()
         {

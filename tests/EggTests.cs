@@ -51,7 +51,7 @@ namespace Tests
         private static string Active() => Game.Type("EGG STATUS").First(l => l.StartsWith("active:")).Substring(7).Trim();
         private static Color Hex(string hex) { ColorUtility.TryParseHtmlString(hex, out Color c); return c.linear; }
 
-        // J4: EGG SHELL lists, re-colours every shell renderer with clones, takes the custom keys, restores.
+        // EGG SHELL lists, re-colours every shell renderer with clones, takes the custom keys, restores.
         [Fact]
         public void EggShellRecoloursTheShellAndPutsTheGamesMaterialsBack()
         {
@@ -93,7 +93,7 @@ namespace Tests
             Assert.Contains("No EggShellManager in this scene (overtime egg is not built yet).", Game.Type("EGG SHELL ORIGINAL"));
         }
 
-        // J5: EGG DECAL forces a sheet of the active group, or gives back the game's own skin or none.
+        // EGG DECAL forces a sheet of the active group, or gives back the game's own skin or none.
         [Fact]
         public void EggDecalForcesASheetOrRestoresTheGamesSkin()
         {
@@ -111,7 +111,7 @@ namespace Tests
             Assert.Equal(1f, Shader.GetGlobalFloat("_EggTextureAmount"));
         }
 
-        // J9: every overtime build applies the palette; random draws robin, phoenix or alien; jade is phoenix.
+        // Every overtime build applies the palette; random draws robin, phoenix or alien; jade is phoenix.
         [Fact]
         public void EachOvertimeBuildAppliesThePaletteAndRandomDrawsAmongThree()
         {
@@ -129,7 +129,7 @@ namespace Tests
             Assert.Equal("phoenix", Active());
         }
 
-        // J10: the sheets load from the PNGs beside the DLL into the shader globals; Enabled = false clears them.
+        // The sheets load from the PNGs beside the DLL into the shader globals; Enabled = false clears them.
         [Fact]
         public void DecalSheetsLoadFromBesideTheDllIntoTheShaderGlobals()
         {
@@ -165,7 +165,7 @@ namespace Tests
             finally { File.Move(path + ".away", path); }
         }
 
-        // J11: alien and phoenix get glow overlays on each shell mesh and on buckets enabled later.
+        // Alien and phoenix get glow overlays on each shell mesh and on buckets enabled later.
         [Fact]
         public void GlowOverlaysFollowAlienAndPhoenixOntoTheBuckets()
         {
@@ -186,7 +186,7 @@ namespace Tests
             Assert.All(buckets, b => Assert.Equal(0, b.transform.childCount));
         }
 
-        // J12: the terrain's _HueShift gets each palette's encoded tissue and blight values.
+        // The terrain's _HueShift gets each palette's encoded tissue and blight values.
         [Fact]
         public void FleshTintEncodesTissueAndBlightPerPalette()
         {
@@ -199,7 +199,7 @@ namespace Tests
             }
         }
 
-        // J16: ResizeAndRebuild, from EGG TOSS, lifts the root, rests the claw on it and lifts its release
+        // ResizeAndRebuild, from EGG TOSS, lifts the root, rests the claw on it and lifts its release
         // once, and narrows the stand.
         [Fact]
         public void ResizeAndRebuildGivesThe24MetreEgg()
@@ -226,7 +226,7 @@ namespace Tests
             Assert.Equal(58740f, Find<EggTerrain>().GetComponentInChildren<MeshRenderer>().sharedMaterials[0].GetFloat("_HueShift"));
         }
 
-        // J18: a client joining late gets the height and seed and rebuilds the same egg.
+        // A client joining late gets the height and seed and rebuilds the same egg.
         [Fact]
         public void ALateJoinerRebuildsTheSameEgg()
         {
@@ -248,7 +248,7 @@ namespace Tests
             Assert.Equal(salt, Find<EggTerrain>().LayoutSalt);
         }
 
-        // J19: a saved overtime egg is sized before the terrain builds and rebuilt from its marker.
+        // A saved overtime egg is sized before the terrain builds and rebuilt from its marker.
         [Fact]
         public void ASavedOvertimeEggComesBackAfterALoad()
         {

@@ -44,7 +44,7 @@ namespace Tests
             return Game.Type("EGG TOSS");
         }
 
-        // J13: the run ends, the player holds Space over the credits, and the world resets into overtime.
+        // The run ends, the player holds Space over the credits, and the world resets into overtime.
         [Fact]
         public void HoldingSpaceSkipsTheCreditsAndResetsTheWorldIntoOvertime()
         {
@@ -96,7 +96,7 @@ namespace Tests
             Assert.Contains("Hint_ToolboxRefill", Tips.Seen);
         }
 
-        // J7: EGG TOSS runs the same reset without an ending; a second toss is refused while it runs.
+        // EGG TOSS runs the same reset without an ending; a second toss is refused while it runs.
         [Fact]
         public void EggTossResetsWithoutAnEndingAndRefusesASecondToss()
         {
@@ -108,7 +108,7 @@ namespace Tests
             Assert.True(File.Exists(_slot.World + ".overtime"));
         }
 
-        // J14: leaving at game over on the host starts the reset instead of the menu.
+        // Leaving at game over on the host starts the reset instead of the menu.
         [Fact]
         public void LeavingAtGameOverReturnsToWork()
         {
@@ -129,7 +129,7 @@ namespace Tests
             Assert.Equal("LEAVE GAME", LocalizationManager.Get("Menu_LeaveGame"));
         }
 
-        // J15: the hatch opens on a pending overtime.
+        // The hatch opens on a pending overtime.
         [Fact]
         public void StartWorkWithOvertimePendingPlaysTheDelivery()
         {
@@ -145,7 +145,7 @@ namespace Tests
             Assert.Equal("WorkOrder_OvertimeShells", DailyTaskManager.instance.CurrentStep.descriptionKey);
         }
 
-        // J17: the delivery lock holds world events and the hat, and lets go on finish, scene load or timeout.
+        // The delivery lock holds world events and the hat, and lets go on finish, scene load or timeout.
         [Fact]
         public void DeliveryLockHoldsEventsUntilTheEggIsDelivered()
         {
@@ -173,7 +173,7 @@ namespace Tests
             Assert.True(One<EventDirector>().Ticks > 0);
         }
 
-        // J20: the plug-in's keys read in English, and the toolbox hint stays quiet after the wake.
+        // The plug-in's keys read in English, and the toolbox hint stays quiet after the wake.
         [Fact]
         public void PluginTextsReadInEnglishAndTheToolboxHintStaysQuiet()
         {

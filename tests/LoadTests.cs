@@ -11,7 +11,7 @@ namespace Tests
 
         public LoadTests(Game game) { _game = game; }
 
-        // J1: BepInEx creates the plug-in over an old .cfg.
+        // BepInEx creates the plug-in over an old .cfg.
         [Fact]
         public void LoadPrunesStaleKeysKeepsValuesPatchesAndPassesSelfCheck()
         {

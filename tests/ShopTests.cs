@@ -28,7 +28,7 @@ namespace Tests
         /// <summary>A point on the deposit machine's belt.</summary>
         private static readonly Vector3 Belt = new Vector3(10f, 0.5f, 1f);
 
-        // J21: the level's shop and shop state wake with the four locked overtime catalogs.
+        // The level's shop and shop state wake with the four locked overtime catalogs.
         [Fact]
         public void ShopAwakeAppendsFourLockedCatalogsAndScrollsTheSidebar()
         {
@@ -57,7 +57,7 @@ namespace Tests
             Assert.False(list.GetChild(6).GetComponent<Button>().interactable);
         }
 
-        // J8: EGG UNLOCK SHOP opens the overtime catalogs in every shop.
+        // EGG UNLOCK SHOP opens the overtime catalogs in every shop.
         [Fact]
         public void UnlockShopCommandUnlocksTheCatalogsInEveryShop()
         {
@@ -78,7 +78,7 @@ namespace Tests
             }
         }
 
-        // J22: the overtime hatch starts the orders; belt deposits fill them; a save and a load keep them.
+        // The overtime hatch starts the orders; belt deposits fill them; a save and a load keep them.
         [Fact]
         public void HatchBeginsWorkOrdersThatDepositsFillAndLoadsKeep()
         {
@@ -122,7 +122,7 @@ namespace Tests
             Assert.Equal(100, tasks.StepTarget);
         }
 
-        // J21 branch: a shop that already holds a catalog of the same name gets only the others.
+        // A shop that already holds a catalog of the same name gets only the others.
         [Fact]
         public void ShopWithACatalogAlreadyPresentGetsOnlyTheMissingOnes()
         {
